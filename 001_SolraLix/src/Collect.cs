@@ -358,7 +358,7 @@ namespace SolraLix
         {
             try
             {
-                m.Architecture = (Environment.Is64BitOperatingSystem ? ARCHITECTURE.x64 : ARCHITECTURE.x86);
+                m.Architecture = (Environment.Is64BitOperatingSystem ? ARCHITECTURE.Item64BIT : ARCHITECTURE.Item32BIT);
             }
             catch (Exception ex)
             {
@@ -393,7 +393,7 @@ namespace SolraLix
 
                 try
                 {
-                    var vars = new MachineFullEnvironmentVariable[Environment.GetEnvironmentVariables().Values.Count];
+                    var vars = new MachineFullEnvironmentVariable[Environment.GetEnvironmentVariables(EnvironmentVariableTarget.Machine).Count];
 
                     var i = 0;
                     foreach (var item in Environment.GetEnvironmentVariables(EnvironmentVariableTarget.Machine))

@@ -48,7 +48,7 @@ public enum ClusterState
 
 [Serializable]
 [GeneratedCode("xsd", "4.6.1055.0")]
-[XmlType(Namespace = "http://www.inventory-types.example/Machine", IncludeInSchema = false)]
+[XmlType(Namespace = "http://www.schemas.example/Machine", IncludeInSchema = false)]
 public enum ItemsChoiceType
 {
   Clustered,
