@@ -11,7 +11,7 @@ runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2
 export WINDIR=$root/out/test-windir COMPUTERNAME=TESTHOST USERDOMAIN=TESTDOMAIN USERNAME=tester MONO_IOMAP=all
 rm -rf "$WINDIR" && mkdir -p "$WINDIR/TEMP/SI"
 set +e
-xvfb-run -a mono "$runner" "$bin/SolraLix.Tests.dll" -noshadow -parallel none -xml "$root/out/tests.xml" "$@"
+xvfb-run -a mono "$runner" "$bin/SolraLix.Tests.dll" -noshadow -parallel none -xml "$root/out/tests.xml" "$@" </dev/null
 rc=$?
 set -e
 python3 - "$root/out/tests.xml" <<'PY'

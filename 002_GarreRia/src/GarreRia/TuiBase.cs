@@ -84,6 +84,12 @@ namespace GarreRia
       return lmis.ToArray();
     }
 
+    /// <summary>
+    /// A console without a terminal (piped input under Mono) reports a width of 0; 80 columns are
+    /// used then.
+    /// </summary>
+    private static int WindowWidth { get { return Console.WindowWidth > 0 ? Console.WindowWidth : 80; } }
+
     private volatile bool controlbool = true;
 
     private string _tuiName;
@@ -473,7 +479,7 @@ namespace GarreRia
     private static void ClearCurrentConsoleLine()
     {
       int curCursorTop = Console.CursorTop;
-      int length = Console.WindowWidth - (Console.CursorLeft + 1);
+      int length = WindowWidth - (Console.CursorLeft + 1);
       Console.SetCursorPosition(CursorStartInt, curCursorTop);
       Console.Write(new string(' ', length));
       Console.SetCursorPosition(CursorStartInt, curCursorTop);
@@ -792,7 +798,7 @@ namespace GarreRia
           }
         }
       }
-      Console.WriteLine("".PadLeft(Console.WindowWidth, '-'));
+      Console.WriteLine("".PadLeft(WindowWidth, '-'));
     }
 
     [ICmd(Help = "Discard changes and reload config file")]
@@ -836,15 +842,15 @@ namespace GarreRia
       string un = "This is the help menu";
       string pw = "Following commands are supported:";
       Console.WriteLine(string.Empty);
-      Console.WriteLine(string.Empty.PadLeft(Console.WindowWidth - 2, '#'));
-      Console.WriteLine("##" + "##".PadLeft(Console.WindowWidth - 4, ' '));
+      Console.WriteLine(string.Empty.PadLeft(WindowWidth - 2, '#'));
+      Console.WriteLine("##" + "##".PadLeft(WindowWidth - 4, ' '));
       // The title is centred between the ## borders. PadRight applies only to "}". For width 80
       // and a 21-character title the text becomes "{0,48}" plus 26 spaces, so the line is 78
       // characters, matching the border.
-      Console.WriteLine("##" + string.Format("{0," + (((Console.WindowWidth - 4) / 2) + (un.Length / 2)).ToString() + "}".PadRight(((Console.WindowWidth - 4) / 2) - 1 - (un.Length / 2), ' '), un) + "##");
-      Console.WriteLine("##" + string.Format("{0," + (((Console.WindowWidth - 4) / 2) + (pw.Length / 2)).ToString() + "}".PadRight(((Console.WindowWidth - 4) / 2) - 1 - (pw.Length / 2), ' '), pw) + "##");
-      Console.WriteLine("##" + "##".PadLeft(Console.WindowWidth - 4, ' '));
-      Console.WriteLine(string.Empty.PadLeft(Console.WindowWidth - 2, '#'));
+      Console.WriteLine("##" + string.Format("{0," + (((WindowWidth - 4) / 2) + (un.Length / 2)).ToString() + "}".PadRight(((WindowWidth - 4) / 2) - 1 - (un.Length / 2), ' '), un) + "##");
+      Console.WriteLine("##" + string.Format("{0," + (((WindowWidth - 4) / 2) + (pw.Length / 2)).ToString() + "}".PadRight(((WindowWidth - 4) / 2) - 1 - (pw.Length / 2), ' '), pw) + "##");
+      Console.WriteLine("##" + "##".PadLeft(WindowWidth - 4, ' '));
+      Console.WriteLine(string.Empty.PadLeft(WindowWidth - 2, '#'));
       Console.WriteLine();
 
       var cmds = list_valid_cmds.Keys.ToArray();
