@@ -1,8 +1,10 @@
 using GarreRia;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -27,12 +29,29 @@ namespace SolraLix
         [STAThread]
         internal static int Main(string[] args)
         {
+            List<IExtension> plugins = LoadPlugins();
+            if (args.Length > 0 && args[0].Equals("tui", StringComparison.OrdinalIgnoreCase))
+            {
+                return RunConsoles(plugins);
+            }
             ShowTrayIcon();
             try
             {
                 ReadConfiguration(new Login());
+                foreach (IExtension plugin in With(plugins, ExtensionOptions.EditConfig))
+                {
+                    plugin.RunConfEdit(ref configuration);
+                }
 
                 InventoryData inventory = new Collect().GetData();
+                foreach (IExtension plugin in plugins)
+                {
+                    inventory.ExtensionList.Add(Collect.WriteExtensions(plugin.GetType().Assembly));
+                }
+                foreach (IExtension plugin in With(plugins, ExtensionOptions.EditInventory))
+                {
+                    plugin.RunIVEdit(ref inventory);
+                }
                 string file = WriteInventory(inventory);
 
                 string target;
@@ -45,6 +64,13 @@ namespace SolraLix
                 var transfer = new FileTransfer.FileTransfer(configuration[ConfigurationStrings.PW], configuration[ConfigurationStrings.UN], target);
                 bool sent = transfer.transferFile(file);
                 Log.Info("Inventory {0} sent: {1}", file, sent);
+                foreach (IExtension plugin in With(plugins, ExtensionOptions.XtraXML))
+                {
+                    foreach (string xml in plugin.Run())
+                    {
+                        sent &= transfer.transferData(xml);
+                    }
+                }
                 Notify("SolraLix", sent ? "The inventory was sent" : "The inventory could not be sent", null, sent ? ToolTipIcon.Info : ToolTipIcon.Error, true, 5000);
                 return sent ? 0 : 1;
             }
@@ -57,7 +83,58 @@ namespace SolraLix
             finally
             {
                 tray.Invoke((Action)(() => { trayIcon.Dispose(); Application.ExitThread(); }));
+                tray = null;
             }
+        }
+
+        /// <summary>
+        /// The plug-ins: the types implementing IExtension in the .dll files of the application
+        /// folder. A file that is no plug-in, or does not load, is logged and skipped.
+        /// </summary>
+        internal static List<IExtension> LoadPlugins()
+        {
+            var plugins = new List<IExtension>();
+            foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+            {
+                try
+                {
+                    Type[] types = Assembly.LoadFrom(dll).GetTypes().Where(t => typeof(IExtension).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToArray();
+                    if (types.Length == 0)
+                    {
+                        Log.Debug("{0} is no plug-in", dll);
+                    }
+                    foreach (Type type in types)
+                    {
+                        plugins.Add((IExtension)Activator.CreateInstance(type));
+                        Log.Info("Plug-in {0} loaded from {1}", type.FullName, dll);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Warn(string.Format("{0} does not load as a plug-in", dll), e);
+                }
+            }
+            return plugins;
+        }
+
+        private static IEnumerable<IExtension> With(List<IExtension> plugins, ExtensionOptions option)
+        {
+            return plugins.Where(p => (p.GetOptions() & option) == option);
+        }
+
+        /// <summary>`SolraLix.exe tui` runs the config console of each plug-in that has one, in turn.</summary>
+        private static int RunConsoles(List<IExtension> plugins)
+        {
+            var consoles = With(plugins, ExtensionOptions.TUI).ToList();
+            if (consoles.Count == 0)
+            {
+                Console.WriteLine("No plug-in with a config console is installed.");
+            }
+            foreach (IExtension plugin in consoles)
+            {
+                plugin.TUI(Console.In, Console.Out);
+            }
+            return 0;
         }
 
         /// <summary>

@@ -28,12 +28,20 @@ namespace SolraLix.Tests
         /// <summary>Runs the config console on piped input and returns what it printed.</summary>
         internal static string RunConsole<T>(string input) where T : new()
         {
+            return RunConsole(() => new TuiBase<T>("Test").RunTUI(Console.In, Console.Out), input);
+        }
+
+        /// <summary>Runs a console with the input piped in and returns what it printed.</summary>
+        internal static string RunConsole(Action console, string input)
+        {
             TextReader oldIn = Console.In;
             TextWriter oldOut = Console.Out;
             var output = new StringWriter();
             try
             {
-                new TuiBase<T>("Test").RunTUI(new StringReader(input), output);
+                Console.SetIn(new StringReader(input));
+                Console.SetOut(output);
+                console();
             }
             finally
             {
@@ -131,6 +139,7 @@ namespace SolraLix.Tests
         public void WithoutLoginDatNothingIsSentAndTheExitCodeSaysSo()
         {
             File.Delete(Tools.PathTools.getExecutionPath("login.dat"));
+            Program.configuration.Clear();
             Assert.Equal(2, Program.Main(new string[0]));
         }
     }
