@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 
 namespace System.Management.Automation
 {
@@ -151,14 +152,79 @@ namespace System.Management.Automation
         public void Dispose() { }
     }
 
-    /// <summary>The commands of the host file.</summary>
+    /// <summary>
+    /// The commands of the host file: each &lt;command name&gt; lists what the command outputs on this
+    /// host. An item's attributes are match keys: a parameter or, for pipeline input, an input
+    /// object's property of that name must equal the attribute's value. Select-Object is built in.
+    /// </summary>
     internal static class Shell
     {
         internal static IEnumerable<PSObject> Run(string command, List<KeyValuePair<string, object>> parameters, List<PSObject> input, bool defined)
         {
-            if (!defined)
-                throw new CommandNotFoundException(string.Format("The term '{0}' is not recognized as the name of a cmdlet, function, script file, or operable program.", command));
-            return new PSObject[0];
+            if (string.Equals(command, "Select-Object", StringComparison.OrdinalIgnoreCase))
+                return SelectObject(parameters, input ?? new List<PSObject>());
+            XElement section = HostStubs.HostFile.Section("powershell");
+            XElement found = section == null ? null : section.Elements("command")
+                .FirstOrDefault(c => string.Equals((string)c.Attribute("name"), command, StringComparison.OrdinalIgnoreCase));
+            if (found == null)
+            {
+                if (!defined)
+                    throw new CommandNotFoundException(string.Format("The term '{0}' is not recognized as the name of a cmdlet, function, script file, or operable program.", command));
+                return new PSObject[0];
+            }
+            // A command in a pipeline runs once for each input object, the first one once.
+            IEnumerable<PSObject> runs = input ?? new List<PSObject> { null };
+            return runs.SelectMany(i => found.Elements().Where(item => Matches(item, parameters, i)))
+                .Select(item => new PSObject(Read(item))).ToList();
+        }
+
+        private static bool Matches(XElement item, List<KeyValuePair<string, object>> parameters, PSObject input)
+        {
+            foreach (XAttribute key in item.Attributes())
+            {
+                object given = null;
+                foreach (var p in parameters)
+                    if (string.Equals(p.Key, key.Name.LocalName, StringComparison.OrdinalIgnoreCase)) given = p.Value;
+                if (given == null && input != null) given = Property(input, key.Name.LocalName);
+                if (given != null && !string.Equals(given.ToString(), key.Value, StringComparison.OrdinalIgnoreCase)) return false;
+            }
+            return true;
+        }
+
+        /// <summary>&lt;value&gt; is a string, &lt;object&gt; an object with properties, &lt;hashtable&gt; a Hashtable.</summary>
+        private static object Read(XElement item)
+        {
+            switch (item.Name.LocalName)
+            {
+                case "object":
+                    return item.Elements("property").Select(p => new KeyValuePair<string, object>((string)p.Attribute("name"), Value(p))).ToList();
+                case "hashtable":
+                    var table = new Hashtable();
+                    foreach (XElement p in item.Elements("property")) table[(string)p.Attribute("name")] = Value(p);
+                    return table;
+                default:
+                    return item.Value;
+            }
+        }
+
+        private static object Value(XElement property)
+        {
+            if ((string)property.Attribute("type") == "object[]") return property.Elements().Select(Read).ToArray();
+            return property.Value;
+        }
+
+        private static object Property(PSObject o, string name)
+        {
+            PSPropertyInfo p = o.Properties.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
+            return p == null ? null : p.Value;
+        }
+
+        /// <summary>Select-Object -Property: each input object with only the named properties.</summary>
+        private static IEnumerable<PSObject> SelectObject(List<KeyValuePair<string, object>> parameters, List<PSObject> input)
+        {
+            object names = parameters.Where(p => string.Equals(p.Key, "Property", StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).FirstOrDefault();
+            IEnumerable<string> list = names is string ? new[] { (string)names } : ((IEnumerable)names ?? new object[0]).Cast<object>().Select(n => n.ToString());
+            return input.Select(o => new PSObject(list.Select(n => new KeyValuePair<string, object>(n, Property(o, n))).ToList())).ToList();
         }
     }
 }
