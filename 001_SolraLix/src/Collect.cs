@@ -76,7 +76,7 @@ namespace SolraLix
             char paramDel = ';';
             string[] Urls = NNToString(AppConfig.getStringValue("CPSharePointUrls", null)).Split(paramDel);
 
-            if (Urls != null || Urls.Length == 0)
+            if (Urls == null || Urls.Length == 0)
             {
                 return null;
             }
