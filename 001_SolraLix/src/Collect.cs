@@ -1908,7 +1908,7 @@ namespace SolraLix
                                         {
                                             foreach (ManagementBaseObject summary in (ManagementBaseObject[])outParams["SummaryInformation"])
                                             {
-                                                if (summary != null && (NNToString(summary["ElementName"]) == Name))
+                                                if (summary != null && (NNToString(summary["ElementName"]).ToLower() == Name))
                                                 {
                                                     long memoryUse;
                                                     if (long.TryParse(NNToString(summary["MemoryUsage"]), out memoryUse))
