@@ -9,6 +9,11 @@ app=$root/001_SolraLix/bin/Release/net48
 export WINDIR=$root/out/windir COMPUTERNAME=${COMPUTERNAME:-SRV01} USERDOMAIN=${USERDOMAIN:-CORP} USERNAME=${USERNAME:-admin} MONO_IOMAP=all
 export SOLRALIX_HOST=${SOLRALIX_HOST:-$root/stubs/host.xml}
 mkdir -p "$WINDIR/TEMP/SI"
+# Mono's own registry (HKLM lives under MONO_REGISTRY_PATH), laid anew from the host file's <registry>.
+export MONO_REGISTRY_PATH=$root/out/registry
+rm -rf "$MONO_REGISTRY_PATH"
+mcs -r:System.Xml.Linq -out:"$root/out/SeedRegistry.exe" stubs/SeedRegistry.cs
+mono "$root/out/SeedRegistry.exe" "$SOLRALIX_HOST"
 set +e
 xvfb-run -a mono "$app/SolraLix.exe" "$@"
 rc=$?
