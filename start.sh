@@ -9,8 +9,22 @@ app=$root/001_SolraLix/bin/Release/net48
 export WINDIR=$root/out/windir COMPUTERNAME=${COMPUTERNAME:-SRV01} USERDOMAIN=${USERDOMAIN:-CORP} USERNAME=${USERNAME:-admin} MONO_IOMAP=all
 export SOLRALIX_HOST=${SOLRALIX_HOST:-$root/stubs/host.xml}
 mkdir -p "$WINDIR/TEMP/SI"
+# The inventory server stand-in (stubs/InventoryServer) on a free loopback port: it writes login.dat
+# next to SolraLix.exe and keeps what it receives in out/received/ (its log: server.log there).
+# SOLRALIX_LOGIN_PASSWORD puts another password into login.dat, which the server then refuses.
+received=$root/out/received server=$root/stubs/InventoryServer/bin/Release/net48/InventoryServer.exe
+port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+key=$(openssl rand -hex 12)
+rm -rf "$received" && mkdir -p "$received"
+mono "$server" --write-login "$app/login.dat" --key "${SOLRALIX_LOGIN_PASSWORD:-$key}" --client "$COMPUTERNAME" --url "http://127.0.0.1:$port/"
+mono "$server" --port "$port" --key "$key" --client "$COMPUTERNAME" --folder "$received" >>"$received/server.log" 2>&1 &
+server_pid=$!
+trap 'kill $server_pid 2>/dev/null' EXIT
+for _ in $(seq 100); do grep -q "listening on http://127.0.0.1:$port/" "$received/server.log" && break; sleep 0.2; done
 set +e
 xvfb-run -a mono "$app/SolraLix.exe" "$@"
 rc=$?
+kill $server_pid 2>/dev/null
+echo "The inventory server stand-in kept what it received in $received/ (log: $received/server.log)"
 echo "SolraLix exited with $rc; inventory written to $WINDIR/TEMP/SI/$COMPUTERNAME.xml"
 exit $rc

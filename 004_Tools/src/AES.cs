@@ -12,7 +12,7 @@ namespace Tools
     {
     static Log.Log Log = new Log.Log(MethodBase.GetCurrentMethod().DeclaringType, null);
 
-    private static string key = "<AES_KEY_HEX_PLACEHOLDER>";
+    private static string key = "d9c7b6f6e1fcc084457dabfd274fbcfb";
     public static byte[] StringToByteArray(string hex)
     {
       return Enumerable.Range(0, hex.Length)
