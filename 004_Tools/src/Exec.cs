@@ -24,7 +24,7 @@ namespace Tools
                 Process myProcess = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.CreateNoWindow = false;
-                startInfo.WorkingDirectory = PathTools.getExecutionPath();
+                startInfo.WorkingDirectory = PathTools.getExecutionPath().TrimEnd('\\');
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 // A bare file name is resolved against the working directory or the PATH.
                 startInfo.FileName = CPL24ScriptInventory;
@@ -69,7 +69,7 @@ namespace Tools
                 Process myProcess = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.CreateNoWindow = true;
-                startInfo.WorkingDirectory = PathTools.getExecutionPath("\\PS\\PSTools\\");
+                startInfo.WorkingDirectory = PathTools.getExecutionPath("\\PS\\PSTools\\").TrimEnd('\\');
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.FileName = PathTools.getExecutionPath("\\PS\\PSTools\\PsExec.exe");
 

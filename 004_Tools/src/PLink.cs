@@ -30,7 +30,7 @@ namespace Tools
 				ProcessStartInfo info = new ProcessStartInfo();
 
                 info.CreateNoWindow = false;
-                info.WorkingDirectory = PathTools.getExecutionPath();
+                info.WorkingDirectory = PathTools.getExecutionPath().TrimEnd('\\');
                 info.WindowStyle = ProcessWindowStyle.Normal;
 
                 info.FileName = "plink.exe";

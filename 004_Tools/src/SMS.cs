@@ -30,7 +30,8 @@ namespace Tools
     {
         private string _token;
         private string _from;
-        private const string url = "https://api.clickatell.com/rest/";
+        // The setting SMSBaseUrl points the calls at another address (e.g. a stand-in on this machine).
+        private static string url { get { return AppConfig.getStringValue("SMSBaseUrl", "https://api.clickatell.com/rest/"); } }
         private const string toFormat = "<to>{0}</to>";
         private static Log.Log Log = new Log.Log(MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -3,19 +3,27 @@
 // preshared key and client id it was started with, unpacks xmlgzData and keeps each received XML
 // as a file. It also writes the login.dat a client of it needs, encrypted the way
 // Tools.AES.AESDecrypt reads it. Each request is told as one line on standard output.
+// It also stands in for the Clickatell REST API that Tools.SMS calls (rest/account/balance and
+// rest/message, with its own token and balance), and for the web servers that Tools.Download and
+// Tools.Update fetch from: a GET serves a file of the files folder, a POST to /echo answers its body.
 //
 //   InventoryServer.exe --port P --key K --client C --folder DIR [--write-login PATH [--url URL]]
+//                       [--files DIR] [--sms-token TOKEN --sms-balance CREDITS]
 //   InventoryServer.exe --write-login PATH --key K --client C --url URL   (writes login.dat only)
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
+using System.Xml.Linq;
 
 namespace InventoryServer
 {
@@ -24,6 +32,7 @@ namespace InventoryServer
         private const string Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private const string Tempuri = "http://tempuri.org/";
         private static Dictionary<string, string> options = new Dictionary<string, string>();
+        private static double balance;
 
         private static int Main(string[] args)
         {
@@ -36,6 +45,7 @@ namespace InventoryServer
                 Console.WriteLine("login.dat written to {0} (target {1})", options["write-login"], url);
             }
             if (port == null) return 0;
+            balance = double.Parse(Option("sms-balance", "0"), CultureInfo.InvariantCulture);
 
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -67,8 +77,72 @@ namespace InventoryServer
             HttpListenerRequest request = context.Request;
             string body;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
-            if (request.HttpMethod == "POST") Inventory(context, body);
-            else Answer(context, 404, "text/plain", "not found");
+            string path = request.Url.AbsolutePath;
+            if (path.StartsWith("/rest/")) Sms(context, path.Substring(6), body);
+            else if (path == "/echo" && request.HttpMethod == "POST")
+            {
+                Console.WriteLine("POST /echo {0}: {1}", request.ContentType, body);
+                Answer(context, 200, request.ContentType ?? "text/plain", body);
+            }
+            else if (request.HttpMethod == "POST") Inventory(context, body);
+            else Serve(context, path);
+        }
+
+        /// <summary>A GET answers the file of that path under the files folder.</summary>
+        private static void Serve(HttpListenerContext context, string path)
+        {
+            string file = Path.Combine(Option("files", "."), Uri.UnescapeDataString(path).TrimStart('/'));
+            bool found = !path.Contains("..") && File.Exists(file);
+            byte[] bytes = found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("not found");
+            Console.WriteLine("GET {0} -> {1}", path, found ? bytes.Length + " bytes" : "404");
+            Answer(context, found ? 200 : 404, "application/octet-stream", bytes);
+        }
+
+        /// <summary>
+        /// Clickatell's account/balance and message. The bearer token must be the one the stand-in
+        /// was started with. Each well-formed &lt;to&gt; number (digits, an optional leading +) is
+        /// accepted while the balance lasts and costs one credit.
+        /// </summary>
+        private static void Sms(HttpListenerContext context, string call, string body)
+        {
+            string told = "refused";
+            var reply = new StringBuilder("<response>");
+            if (context.Request.Headers["Authorization"] != "Bearer " + Option("sms-token", ""))
+            {
+                Console.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, call, told);
+                Answer(context, 401, "application/xml", "<response><error><code>001</code><description>Authentication failed</description></error></response>");
+                return;
+            }
+            if (call == "account/balance")
+            {
+                told = balance.ToString(CultureInfo.InvariantCulture);
+                reply.AppendFormat("<data><balance>{0}</balance></data>", told);
+            }
+            else if (call == "message")
+            {
+                XElement request = XDocument.Parse(body).Root;
+                reply.Append("<data>");
+                var numbers = new List<string>();
+                foreach (XElement to in request.Elements("to"))
+                {
+                    bool accepted = Regex.IsMatch(to.Value, @"^\+?[0-9]{6,15}$") && balance >= 1;
+                    if (accepted) balance -= 1;
+                    numbers.Add(to.Value + (accepted ? "" : "(not accepted)"));
+                    reply.AppendFormat("<message><accepted>{0}</accepted><to>{1}</to>{2}</message>", accepted ? 1 : 0, SecurityElement.Escape(to.Value),
+                        accepted ? "<apiMessageId>" + Guid.NewGuid().ToString("N") + "</apiMessageId>" : "<error><code>105</code><description>Invalid destination address</description></error>");
+                }
+                reply.Append("</data>");
+                told = string.Format("from={0} to=[{1}] text={2} balance={3}", (string)request.Element("from"), string.Join(",", numbers),
+                    (string)request.Element("text"), balance.ToString(CultureInfo.InvariantCulture));
+            }
+            else
+            {
+                Console.WriteLine("{0} {1} -> 404", context.Request.HttpMethod, call);
+                Answer(context, 404, "application/xml", "<response><error><code>404</code><description>Unknown call</description></error></response>");
+                return;
+            }
+            Console.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, call, told);
+            Answer(context, 200, "application/xml", reply.Append("</response>").ToString());
         }
 
         /// <summary>sendXMLData and connectionTest: the operation is the first element of the SOAP body.</summary>
@@ -136,7 +210,11 @@ namespace InventoryServer
 
         private static void Answer(HttpListenerContext context, int status, string type, string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            Answer(context, status, type, Encoding.UTF8.GetBytes(text));
+        }
+
+        private static void Answer(HttpListenerContext context, int status, string type, byte[] bytes)
+        {
             context.Response.StatusCode = status;
             context.Response.ContentType = type;
             context.Response.ContentLength64 = bytes.Length;

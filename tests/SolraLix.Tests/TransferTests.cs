@@ -24,7 +24,7 @@ namespace SolraLix.Tests
             string port = FreePort().ToString();
             Url = "http://127.0.0.1:" + port + "/";
             Directory.CreateDirectory(Folder);
-            process = Run(false, "--port", port, "--key", Key, "--client", Client, "--folder", Folder);
+            process = Run(false, "--port", port, "--key", Key, "--client", Client, "--folder", Folder, "--files", Folder, "--sms-token", "tok", "--sms-balance", "10");
             Told(() => { });
         }
 
