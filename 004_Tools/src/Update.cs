@@ -28,8 +28,8 @@ namespace Tools
 							string updatepath = updateInfo[1];
 							MatchEvaluator fileLookup = FileLookUp;
 							try {
-								savepath = Regex.Replace(savepath, @"[[][@].+[]]", fileLookup, RegexOptions.IgnoreCase);
-								updatepath = Regex.Replace(updatepath, @"[[][@].+[]]", fileLookup, RegexOptions.IgnoreCase);
+								savepath = Regex.Replace(savepath, @"[[][@].+?[]]", fileLookup, RegexOptions.IgnoreCase);
+								updatepath = Regex.Replace(updatepath, @"[[][@].+?[]]", fileLookup, RegexOptions.IgnoreCase);
 								Log.Info("Download {0} from {1}", savepath, updatepath);
 								Download.DownloadFile(updatepath, PathTools.getExecutionPath(savepath), RequestCacheLevel.Default, false);
 

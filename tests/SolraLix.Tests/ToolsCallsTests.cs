@@ -134,7 +134,8 @@ namespace SolraLix.Tests
         /// <summary>Update.dat's lines: savepath|url, [@file] stands for the text of that file in the execution path.</summary>
         [Theory]
         [InlineData(@"send\update\1.txt|[@send-url.txt]a.txt", "1.txt")]
-        [InlineData(@"send\update\[@data\send\name.txt]|[@send-url.txt]a.txt", "got.txt")]
+        [InlineData(@"send\update\[@data\send\name.txt]|[@send-url.txt]a.txt", "a.txt")]
+        [InlineData(@"send\update\2.txt|[@send-url.txt][@data\send\name.txt]", "2.txt")]
         [InlineData(@"#send\update\1.txt|[@send-url.txt]a.txt", null)]
         [InlineData(@"send\update\1.txt|[@send-url.txt]a.txt|x", null)]
         public void UpdateFetchesWhatUpdateDatNames(string line, string saved)
