@@ -9,6 +9,9 @@ app=$root/001_SolraLix/bin/Release/net48
 export WINDIR=$root/out/windir COMPUTERNAME=${COMPUTERNAME:-SRV01} USERDOMAIN=${USERDOMAIN:-CORP} USERNAME=${USERNAME:-admin} MONO_IOMAP=all
 export SOLRALIX_HOST=${SOLRALIX_HOST:-$root/stubs/host.xml}
 mkdir -p "$WINDIR/TEMP/SI"
+# The sample settings: stubs/my.ini as my.ini, read with UseMyINI on.
+cp stubs/my.ini "$app/my.ini"
+sed -i 's|<add key="UseMyINI" value="false" />|<add key="UseMyINI" value="true" />|' "$app/SolraLix.exe.config"
 # Mono's own registry (HKLM lives under MONO_REGISTRY_PATH), laid anew from the host file's <registry>.
 export MONO_REGISTRY_PATH=$root/out/registry
 rm -rf "$MONO_REGISTRY_PATH"
