@@ -1685,7 +1685,7 @@ namespace SolraLix
                         clusterinfos.IsClustered = BOOLEAN.True;
                         ObjectQuery query3 = new ObjectQuery("SELECT * FROM MSCluster_Resource");
                         var MClusterResources = new List<MachineFullClusterResource>();
-                        foreach (ManagementObject mo3 in new ManagementObjectSearcher(scope2, query2).Get().Cast<ManagementObject>())
+                        foreach (ManagementObject mo3 in new ManagementObjectSearcher(scope2, query3).Get().Cast<ManagementObject>())
                         {
                             MachineFullClusterResource MClusterResource = new MachineFullClusterResource();
                             foreach (var prop in mo3.Properties)
@@ -1701,7 +1701,7 @@ namespace SolraLix
                                     case "OwnerNode":
                                         MClusterResource.OwnerNode = prop.Value.ToString();
                                         break;
-                                    case "OwnderGroup":
+                                    case "OwnerGroup":
                                         MClusterResource.OwnerGroup = prop.Value.ToString();
                                         break;
                                     case "Type":
@@ -1714,6 +1714,8 @@ namespace SolraLix
                             }
                             MClusterResources.Add(MClusterResource);
                         }
+                        clusterinfos.Resources = MClusterResources.ToArray();
+                        m.ClusterInfos = clusterinfos;
                     }
                 }
 
@@ -2973,6 +2975,7 @@ namespace SolraLix
             // IsPartOfDomain must be set before any collector starts, because Enviroment,
             // LocalUser, ComputerSystem and ADData read it.
             IsPartOfDomain = PartOfDomain();
+            CollectLogErros();
             var tasks = new List<Task>();
 
             // The file scan starts first because it is the only part fully moved to a pool thread.
@@ -3156,6 +3159,10 @@ namespace SolraLix
 
 
                         }
+                    }
+                    if (!string.IsNullOrWhiteSpace(ErrorList))
+                    {
+                        errors.Add(ErrorList.Length > 200 ? ErrorList.Substring(0, 199) : ErrorList);
                     }
                     foreach (string logfile in logFileCollection)
                     {
