@@ -11,7 +11,9 @@ runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2
 export WINDIR=$root/out/test-windir COMPUTERNAME=TESTHOST USERDOMAIN=TESTDOMAIN USERNAME=tester MONO_IOMAP=all
 rm -rf "$WINDIR" && mkdir -p "$WINDIR/TEMP/SI"
 set +e
-xvfb-run -a mono "$runner" "$bin/SolraLix.Tests.dll" -noshadow -parallel none -xml "$root/out/tests.xml" "$@"
+# Windows' machine name is COMPUTERNAME; Mono's Environment.MachineName is the host name, so the
+# tests run with a host name of their own (a UTS namespace) that is COMPUTERNAME.
+unshare --uts sh -c 'hostname "$COMPUTERNAME" && exec "$@"' sh xvfb-run -a mono "$runner" "$bin/SolraLix.Tests.dll" -noshadow -parallel none -xml "$root/out/tests.xml" "$@"
 rc=$?
 set -e
 python3 - "$root/out/tests.xml" <<'PY'
