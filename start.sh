@@ -6,7 +6,7 @@ root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
 dotnet build SolraLix.slnx -c Release -nologo -v q >/dev/null
 app=$root/001_SolraLix/bin/Release/net48
-export WINDIR=$root/out/windir COMPUTERNAME=${COMPUTERNAME:-SRV01} USERDOMAIN=${USERDOMAIN:-CORP} USERNAME=${USERNAME:-admin} MONO_IOMAP=all
+export WINDIR=$root/out/windir COMPUTERNAME=${COMPUTERNAME:-SRV01} USERDOMAIN=${USERDOMAIN:-CORP} USERNAME=${USERNAME:-admin} USERDNSDOMAIN=${USERDNSDOMAIN:-corp.example} MONO_IOMAP=all
 export SOLRALIX_HOST=${SOLRALIX_HOST:-$root/stubs/host.xml}
 mkdir -p "$WINDIR/TEMP/SI"
 # The sample settings: stubs/my.ini as my.ini, read with UseMyINI on.
@@ -30,7 +30,9 @@ server_pid=$!
 trap 'kill $server_pid 2>/dev/null' EXIT
 for _ in $(seq 100); do grep -q "listening on http://127.0.0.1:$port/" "$received/server.log" && break; sleep 0.2; done
 set +e
-xvfb-run -a mono "$app/SolraLix.exe" "$@"
+# Windows' machine name and DNS domain: Mono reads the host and domain name, so SolraLix runs with
+# its own (a UTS namespace) named COMPUTERNAME in USERDNSDOMAIN.
+unshare --uts sh -c 'hostname "$COMPUTERNAME" && domainname "$USERDNSDOMAIN" && exec "$@"' sh xvfb-run -a mono "$app/SolraLix.exe" "$@"
 rc=$?
 kill $server_pid 2>/dev/null
 echo "The inventory server stand-in kept what it received in $received/ (log: $received/server.log)"
