@@ -32,7 +32,10 @@ for _ in $(seq 100); do grep -q "listening on http://127.0.0.1:$port/" "$receive
 set +e
 # Windows' machine name and DNS domain: Mono reads the host and domain name, so SolraLix runs with
 # its own (a UTS namespace) named COMPUTERNAME in USERDNSDOMAIN.
-unshare --uts sh -c 'hostname "$COMPUTERNAME" && domainname "$USERDNSDOMAIN" && exec "$@"' sh xvfb-run -a mono "$app/SolraLix.exe" "$@"
+# The Xvfb display gets a system tray (Debian's trayer) for the tray icon and its balloons.
+unshare --uts sh -c 'hostname "$COMPUTERNAME" && domainname "$USERDNSDOMAIN" && exec "$@"' sh \
+  xvfb-run -a sh -c '(trayer --edge top --align right --widthtype pixel --width 100 --height 24 &) && sleep 0.5 && exec "$@"' sh \
+  mono "$app/SolraLix.exe" "$@"
 rc=$?
 kill $server_pid 2>/dev/null
 echo "The inventory server stand-in kept what it received in $received/ (log: $received/server.log)"
