@@ -34,7 +34,7 @@ set +e
 # its own (a UTS namespace) named COMPUTERNAME in USERDNSDOMAIN.
 # The Xvfb display gets a system tray (Debian's trayer) for the tray icon and its balloons.
 unshare --uts sh -c 'hostname "$COMPUTERNAME" && domainname "$USERDNSDOMAIN" && exec "$@"' sh \
-  xvfb-run -a sh -c '(trayer --edge top --align right --widthtype pixel --width 100 --height 24 &) && sleep 0.5 && exec "$@"' sh \
+  xvfb-run -a sh -c '(trayer --edge top --align right --widthtype pixel --width 100 --height 24 >/dev/null 2>&1 &) && sleep 0.5 && exec "$@"' sh \
   mono "$app/SolraLix.exe" "$@"
 rc=$?
 kill $server_pid 2>/dev/null
