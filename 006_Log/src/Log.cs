@@ -103,7 +103,7 @@ namespace Log
 
         public void Fatal(String msg, System.Exception e)
         {
-            if (logger.IsErrorEnabled)
+            if (logger.IsFatalEnabled)
                 logger.Fatal(msg, e);
         }
 
