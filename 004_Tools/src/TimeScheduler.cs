@@ -195,7 +195,9 @@ namespace Tools {
 
         private void nextRun(bool init = false)
         {
-            while(DateTime.Now > this._scheduledTime) {
+            // After a run (not init) the time moves on at least once: the timer may fire a few ms
+            // early, and the same time would be run again.
+            for(bool ran = !init; ran || DateTime.Now > this._scheduledTime; ran = false) {
                 if(init) {
                     this._scheduledTime = this._scheduledTime.AddDays(1);
                 } else {
