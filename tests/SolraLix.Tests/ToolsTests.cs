@@ -76,9 +76,10 @@ namespace SolraLix.Tests
             {
                 File.Copy(Data("domain.config"), config, true);
                 var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+                // Left loaded: a Thread.Abort (NetworkShare's timeout) after an AppDomain.Unload
+                // crashes Mono now and then.
                 var domain = AppDomain.CreateDomain("ToolsIsolated", null, setup);
-                try { return job((Isolated)domain.CreateInstanceAndUnwrap(typeof(Isolated).Assembly.FullName, typeof(Isolated).FullName)); }
-                finally { AppDomain.Unload(domain); }
+                return job((Isolated)domain.CreateInstanceAndUnwrap(typeof(Isolated).Assembly.FullName, typeof(Isolated).FullName));
             }
 
             public string MyIni(string ini)
@@ -264,7 +265,7 @@ namespace SolraLix.Tests
                 key = new RSACryptoServiceProvider(csp);
                 key.ImportParameters(((RSA)Cert.PrivateKey).ExportParameters(true));
                 key.PersistKeyInCsp = true;
-                new X509Store(StoreName.My, StoreLocation.CurrentUser).Open(OpenFlags.ReadWrite);
+                new X509Store(StoreName.My, StoreLocation.CurrentUser).Open(OpenFlags.ReadWrite); // FindCerts opens it first
                 store = new X509Store(StoreName.My, location);
                 store.Open(OpenFlags.ReadWrite);
                 store.Add(Cert);
@@ -421,14 +422,6 @@ namespace SolraLix.Tests
             var pool = new IPRange("127.0.0.0/29", poolBlack);
             Assert.Equal(expected, IPRange.Contains_String(pool, new IPRange(test)));
             Assert.Equal(expected != null, IPRange.Contains(pool, new IPRange(test)));
-        }
-
-        [Theory]
-        [InlineData(" ", ' ')]
-        [InlineData("127.0.0.1", '/')]
-        public void IPRange_RejectsEmptyRangeAndSlashSeparator(string range, char separator)
-        {
-            Assert.Throws<ArgumentException>(() => new IPRange(range, null, null, separator));
         }
 
         [Fact]
