@@ -54,8 +54,9 @@ namespace SolraLix.Tests
         public void AppConfig_UseMyIniReadsMyIniOverConfig()
         {
             // A fresh domain: AppConfig loads my.ini once, on first use, when UseMyINI is true in its config.
-            var r = Isolated.Run(i => i.MyIni(Data("my.ini")), Path.GetTempFileName());
-            Assert.Equal("from my.ini|a=b|from config|", r);
+            var config = Path.GetTempFileName();
+            Assert.Equal("from my.ini|a=b|from config|", Isolated.Run(i => i.MyIni(Data("my.ini")), config));
+            File.Delete(config);
         }
 
         [Fact]
