@@ -36,6 +36,10 @@ namespace Log
                 // Reads the log4net section of the application's configuration file.
                 log4net.Config.XmlConfigurator.Configure();
             }
+            else
+            {
+                log4net.Config.XmlConfigurator.Configure(config);
+            }
 
             // Without a usable configuration, the built-in rolling log file under the temp folder
             // is used.

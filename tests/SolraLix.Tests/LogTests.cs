@@ -47,6 +47,18 @@ namespace SolraLix.Tests
         }
 
         [Fact]
+        public void Log_AppliesTheGivenConfiguration()
+        {
+            string file = Path.Combine(Environment.GetEnvironmentVariable("WINDIR"), "TEMP", "own.log"), id = Guid.NewGuid().ToString("N");
+            var config = new System.Xml.XmlDocument();
+            config.LoadXml("<log4net><appender name='Own' type='log4net.Appender.FileAppender'><file value='" + file + "' /><layout type='log4net.Layout.PatternLayout' /></appender>" +
+                "<logger name='" + typeof(LogTests).FullName + "'><appender-ref ref='Own' /></logger></log4net>");
+            new Log.Log(typeof(LogTests), config.DocumentElement).Error(id);
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains(id, reader.ReadToEnd());
+        }
+
+        [Fact]
         public void LogConfig_DefaultIsRollingFileUnderWindirTempSI()
         {
             var config = Log.LogConfig.getDefaultConfig("Tool.exe", level: Log.Level.WARN);
