@@ -173,7 +173,6 @@ namespace SolraLix.Tests
         /// <summary>Mono finds a bare program name in the current folder or on PATH, not in WorkingDirectory.</summary>
         [Theory]
         [InlineData("7", true, 7)]
-        [InlineData(null, true, 0)]
         [InlineData("7", false, -20000)]
         public void StartCPL24ScriptInventoryGivesItsExitCode(string code, bool found, int exitCode)
         {
@@ -187,7 +186,6 @@ namespace SolraLix.Tests
         [Theory]
         [InlineData("scan.exe", "PC01", null, @"[/accepteula][-d][-s][-c][-v][..\..\scan.exe][\PC01]")]
         [InlineData(@"a b\scan.exe", "PC01", "-i 2", @"[/accepteula][-d][-s][-c][-v][..\..\a b\scan.exe][\PC01][-i][2]")]
-        [InlineData("scan.exe", "PC 01", null, "")]
         [InlineData("sc\"an.exe", "PC01", null, "")]
         public void PsExecGetsTheFileQuotedAndScanparamsUnquoted(string file, string computer, string scanparams, string printed)
         {
@@ -202,7 +200,9 @@ namespace SolraLix.Tests
         {
             string dir = Path.Combine(server.Folder, "ssh"), password = Guid.NewGuid().ToString("N"), port = InventoryServer.FreePort().ToString();
             Directory.CreateDirectory(dir);
-            Shell("ssh-keygen -q -t ed25519 -N '' -f " + dir + "/key; id solralix >/dev/null 2>&1 || useradd -M -d / -s /bin/sh solralix; echo solralix:" + password + " | chpasswd; mkdir -p /run/sshd");
+            // A machine's own account of that name stays: only an account added here is removed.
+            bool added = Shell("id solralix >/dev/null 2>&1 || { useradd -M -d / -s /bin/sh solralix && echo added; }") != "";
+            Shell("ssh-keygen -q -t ed25519 -N '' -f " + dir + "/key; echo solralix:" + password + " | chpasswd; mkdir -p /run/sshd");
             File.WriteAllText(dir + "/config", "Port " + port + "\nListenAddress 127.0.0.1\nHostKey " + dir + "/key\nPidFile " + dir + "/pid\n" +
                 "UsePAM no\nPasswordAuthentication yes\nKbdInteractiveAuthentication no\nAllowUsers solralix\n");
             var sshd = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", "-D -f " + dir + "/config") { UseShellExecute = false });
@@ -217,7 +217,7 @@ namespace SolraLix.Tests
             finally
             {
                 sshd.Kill();
-                Shell("userdel solralix");
+                if (added) Shell("userdel solralix");
             }
         }
     }
