@@ -59,8 +59,8 @@ namespace SolraLix.Tests
             using (var a = new TimeScheduler(job, 10))
             using (var b = new TimeScheduler(job, 10))
             {
-                a.setUseReference("issue11-shared");
-                b.setUseReference("issue11-shared");
+                a.setUseReference("shared-reference");
+                b.setUseReference("shared-reference");
                 a.start();
                 b.start();
                 Until(() => job.Runs.Count >= 4);
@@ -108,13 +108,13 @@ namespace SolraLix.Tests
         {
             var values = new Dictionary<string, string>
             {
-                { "Issue11Job_Mode", mode }, { "Issue11Job_Delay", "PT0.01S" }, { "Issue11Job_Interval", "PT0.03S" },
-                { "Issue11Job_ScheduledTime", DateTime.Now.AddSeconds(1).ToString("o") }
+                { "ScheduledJob_Mode", mode }, { "ScheduledJob_Delay", "PT0.01S" }, { "ScheduledJob_Interval", "PT0.03S" },
+                { "ScheduledJob_ScheduledTime", DateTime.Now.AddSeconds(1).ToString("o") }
             };
             AppConfig.setUseMyIni();
             foreach (var kv in values) AppConfig.AddOrUpdate(kv.Key, kv.Value);
             Job job;
-            try { job = new Job("Issue11Job"); }
+            try { job = new Job("ScheduledJob"); }
             finally { foreach (var key in values.Keys) AppConfig.remoteKVP(key); }
             job.doStart();
             Until(() => job.Runs.Count >= 3);
@@ -125,7 +125,7 @@ namespace SolraLix.Tests
         class Worker : AWorkerThread
         {
             public int Runs;
-            public Worker() : base("issue11") { }
+            public Worker() : base("test") { }
             protected override void run() { Interlocked.Increment(ref Runs); Thread.Sleep(5); }
         }
 
