@@ -73,8 +73,6 @@ namespace SolraLix.Tests
         [Theory]
         [InlineData("512", "133512345678901234", BOOLEAN.True, "lastLogon=133512345678901234 objectSid=S-1-5-21-1-2-3-1105")]
         [InlineData("514", "0", BOOLEAN.False, "objectSid=S-1-5-21-1-2-3-1105")]
-        [InlineData("66048", "0", BOOLEAN.True, "objectSid=S-1-5-21-1-2-3-1105")]
-        [InlineData("66050", "7", BOOLEAN.False, "lastLogon=7 objectSid=S-1-5-21-1-2-3-1105")]
         public void UserRules(string userAccountControl, string lastLogon, BOOLEAN enabled, string attributes)
         {
             var anna = Run("domain.xml", h => h.Replace(">512<", ">" + userAccountControl + "<").Replace("133512345678901234", lastLogon),

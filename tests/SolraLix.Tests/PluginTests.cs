@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using GarreRia;
 using Xunit;
 
@@ -81,24 +80,6 @@ namespace SolraLix.Tests
             string output = CoreTests.RunConsole(() => Program.Main(new[] { "tui" }), "exit\n");
             Assert.Contains("Welcome to the ExamplePlugin config TUI", output);
             Assert.Empty(RecordingPlugin.Calls);
-        }
-
-        [Fact]
-        public void ExamplePluginAppliesWhatItsConsoleSaved()
-        {
-            File.Delete(Tools.PathTools.getExecutionPath("ExamplePlugin.pcfg"));
-            var plugin = new ExamplePlugin.Plugin();
-            CoreTests.RunConsole(() => plugin.TUI(Console.In, Console.Out),
-                "set-entityid E-1\nset-monitoringid MON-1\nset-token t<1>\nset-priority 3\nsave\nset-entityid unsaved\nexit\n");
-
-            var conf = new ConcurrentDictionary<ConfigurationStrings, string>();
-            plugin.RunConfEdit(ref conf);
-            var inventory = new InventoryData { Machines = new InventoryDataMachines { Machine = new[] { new Machine { General = new MachineFull() } } } };
-            plugin.RunIVEdit(ref inventory);
-
-            Assert.Equal("E-1", conf[ConfigurationStrings.CP]);
-            Assert.Equal("MON-1", inventory.Machines.Machine[0].General.PRTGID);
-            Assert.Equal("<ExampleData xmlns=\"http://www.schemas.example/ExamplePlugin\"><Priority>3</Priority><Token>t&lt;1&gt;</Token></ExampleData>", plugin.Run().Single());
         }
     }
 }

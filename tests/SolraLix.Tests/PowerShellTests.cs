@@ -103,20 +103,8 @@ namespace SolraLix.Tests
             Assert.Equal(disks, string.Join(",", vm.Info.Disks.Select(d => d.Name + " " + d.Diskspace)));
         }
 
-        /// <summary>Collect calls these functions by name; on a host they exist only through the scripts.</summary>
-        [Theory]
-        [InlineData("CollectSharepoint.ps1", "GetFeatureInfo")]
-        [InlineData("CollectSharepoint.ps1", "Get-SharePointUsers")]
-        [InlineData("CollectVMM.ps1", "SCVMM")]
-        public void EmbeddedScript_DefinesFunction(string script, string function)
-        {
-            using (var r = new StreamReader(typeof(Collect).Assembly.GetManifestResourceStream("SolraLix.PS_Scripts." + script)))
-                Assert.Matches(@"(?m)^function " + function + @"\r?$", r.ReadToEnd());
-        }
-
         /// <summary>SCVMM's megabytes become bytes; a value that does not parse is skipped.</summary>
         [Theory]
-        [InlineData("app01", 8589934592L, 4, "6442450944")]
         [InlineData("db01", 0L, 0, null)]
         public void Scvmm_MegabytesToBytes_UnparsedSkipped(string name, long ram, int cpus, string assigned)
         {

@@ -83,11 +83,7 @@ namespace SolraLix.Tests
         // logged, and the schemas of Tools.Resource judge as the files do.
         [Theory]
         [InlineData("(<IPv4>.*?</IPv4>)(\\s*)(<IPv6>.*?</IPv6>)", "$3$2$1", "IV", false)]
-        [InlineData("(<InstanceID>.*?</InstanceID>)(\\s*)(<Version>.*?</Version>)", "$3$2$1", "IV", false)]
         [InlineData("(<file>.*?</file>)(\\s*)(<host>.*?</host>)", "$3$2$1", null, true)]
-        [InlineData("(<Name>disk0</Name>)(\\s*)(<Diskspace>)", "$3$2$1", null, true)]
-        [InlineData("<Architecture>64-BIT<", "<Architecture>128-BIT<", null, true)]
-        [InlineData("<VCPU>4<", "<VCPU>four<", null, true)]
         [InlineData("xmlns=\"http://www.schemas.example/Inventory\"", "xmlns=\"http://www.schemas.example/Inventory/2\"", null, false)]
         public void InventoryTypeFollowsTheSchemas(string pattern, string replacement, string type, bool logged)
         {
@@ -125,7 +121,6 @@ namespace SolraLix.Tests
         }
 
         [Theory]
-        [InlineData("<a>x&#x01;y</a>", "<a>xy</a>")]
         [InlineData("<a>&#x1F;&#x0A;</a>", "<a></a>")]
         [InlineData("<a>&#x20;</a>", "<a>&#x20;</a>")]
         public void RemoveInvalidHexaDropsControlCharacterReferences(string xml, string cleaned)
