@@ -10,7 +10,7 @@ using System.Xml.Linq;
 
 namespace System.Management.Automation
 {
-    public enum ActionPreference { SilentlyContinue, Stop, Continue, Inquire, Ignore }
+    public enum ActionPreference { SilentlyContinue }
 
     public class CommandNotFoundException : Exception
     {
@@ -30,7 +30,7 @@ namespace System.Management.Automation
     {
         internal PSPropertyInfo(string name, object value) { Name = name; Value = value; }
         public string Name { get; private set; }
-        public object Value { get; set; }
+        public object Value { get; private set; }
     }
 
     public class PSMemberInfoCollection<T> : IEnumerable<T>

@@ -13,7 +13,7 @@ using HostStubs;
 
 namespace System.DirectoryServices
 {
-    public enum SearchScope { Base, OneLevel, Subtree }
+    public enum SearchScope { Subtree }
 
     public class PropertyValueCollection
     {
@@ -47,7 +47,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectoryEntry : IDisposable
+    public class DirectoryEntry
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -56,7 +56,6 @@ namespace System.DirectoryServices
         public Guid Guid { get; internal set; }
         public DirectoryEntries Children { get { return new DirectoryEntries(this); } }
         public PropertyCollection Properties { get { return new PropertyCollection(values); } }
-        public void Dispose() { }
     }
 
     public class ResultPropertyValueCollection : ReadOnlyCollectionBase
@@ -87,10 +86,9 @@ namespace System.DirectoryServices
         public ResultPropertyCollection Properties { get; private set; }
     }
 
-    public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
+    public class SearchResultCollection : ReadOnlyCollectionBase
     {
         internal SearchResultCollection(IEnumerable<SearchResult> results) { InnerList.AddRange(results.ToArray()); }
-        public void Dispose() { }
     }
 
     public class DirectorySearcher : IDisposable
@@ -352,7 +350,7 @@ namespace System.DirectoryServices.ActiveDirectory
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public enum ContextType { Machine, Domain, ApplicationDirectory }
+    public enum ContextType { Machine, Domain }
 
     public class PrincipalContext : IDisposable
     {
@@ -361,13 +359,12 @@ namespace System.DirectoryServices.AccountManagement
         public void Dispose() { }
     }
 
-    public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
+    public class PrincipalSearchResult<T> : IEnumerable<T>
     {
         private readonly List<T> items;
         internal PrincipalSearchResult(IEnumerable<T> items) { this.items = items.ToList(); }
         public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
-        public void Dispose() { }
     }
 
     public abstract class Principal : IDisposable

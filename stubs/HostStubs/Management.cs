@@ -40,7 +40,7 @@ namespace System.Management
     {
         internal PropertyData(string name, object value) { Name = name; Value = value; }
         public string Name { get; private set; }
-        public object Value { get; set; }
+        public object Value { get; private set; }
     }
 
     public class PropertyDataCollection : IEnumerable<PropertyData>
@@ -106,16 +106,14 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> rows;
         internal ManagementObjectCollection(IEnumerable<ManagementObject> rows) { this.rows = rows.ToList(); }
-        public int Count { get { return rows.Count; } }
         public IEnumerator GetEnumerator() { return rows.GetEnumerator(); }
-        public void Dispose() { }
     }
 
-    public class ManagementObjectSearcher : IDisposable
+    public class ManagementObjectSearcher
     {
         private readonly ManagementScope scope;
         private readonly ObjectQuery query;
@@ -132,8 +130,6 @@ namespace System.Management
         {
             return new ManagementObjectCollection(Wmi.Query(scope == null ? null : scope.Path, query.QueryString));
         }
-
-        public void Dispose() { }
     }
 
     public static class ManagementDateTimeConverter

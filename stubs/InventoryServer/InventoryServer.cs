@@ -181,7 +181,6 @@ namespace InventoryServer
                     result = "BAD_DATA";
                 }
             }
-            else if (name != "connectionTest") result = "UNKNOWN_OPERATION";
 
             Console.WriteLine("{0} {1} client={2} targets=[{3}] -> {4}{5}", name, context.Request.Url.AbsolutePath, client,
                 string.Join(",", targets), result, file == null ? "" : " " + file);
