@@ -18,7 +18,7 @@ namespace Log
             // Replace is used instead of string.Format because the layout's "%property{NDC}"
             // braces would make Format throw. For "Tool.exe", {0} becomes "%WINDIR%\TEMP\SI\Tool",
             // e.g. expanded to "C:\Windows\TEMP\SI\Tool", and the file is "...\Tool.log".
-            string xml = xmldefaultdata.Replace("{0}", Environment.ExpandEnvironmentVariables(string.Format(basePath, Path.GetFileNameWithoutExtension(appName))));
+            string xml = xmldefaultdata.Replace("{0}", System.Security.SecurityElement.Escape(Environment.ExpandEnvironmentVariables(string.Format(basePath, Path.GetFileNameWithoutExtension(appName)))));
             xml = xml.Replace("{1}", ".log");
             // The enum member names are also log4net level names, so ToString yields a valid level
             // value.
