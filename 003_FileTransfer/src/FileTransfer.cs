@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -73,9 +74,9 @@ namespace FileTransfer
                 // The element order here (key, then client id) is the order the envelope expects
                 // between xmlgzData and targets.
                 body += psk1;
-                body += password;
+                body += SecurityElement.Escape(password);
                 body += psk2;
-                body += klient_id;
+                body += SecurityElement.Escape(klient_id);
                 body += klient;
             }
 
@@ -130,9 +131,9 @@ namespace FileTransfer
             body = body.Replace("<xmlgzData>", "");
             {
                 body += psk1.Replace("</xmlgzData>", "");
-                body += password;
+                body += SecurityElement.Escape(password);
                 body += psk2;
-                body += klient_id;
+                body += SecurityElement.Escape(klient_id);
                 body += klient;
             }
 
