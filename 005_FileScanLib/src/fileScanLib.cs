@@ -143,9 +143,19 @@ namespace FileScanLib
                 }
 
                 // process every single .exe file
+                // A file that cannot be read is logged and skipped, so the folder's other files and
+                // its subfolders are still scanned.
                 Parallel.ForEach(Directory.GetFiles(folder, "*.exe"), (@file) =>
                 {
-                    fileAction(@file);
+                    try
+                    {
+                        fileAction(@file);
+                    }
+                    catch (Exception)
+                    {
+                        lock (thisLock)
+                            er.WriteLine(@file);
+                    }
                 });
 
                 // get and process sub-folders

@@ -460,5 +460,27 @@ namespace SolraLix.Tests
             Assert.Matches(@"^# RunTime \d\d:\d\d:\d\d\.\d\d$", err[3]);
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void FileScan_AFileItCannotReadLeavesTheRestOfItsFolderToBeScanned()
+        {
+            // Drive C is "C:" in the current directory; Mono lists it as "C:\" and reads it as "C:/".
+            // Deep in it, a.exe's full path is longer than the system takes: its length cannot be read.
+            var dir = TempDir();
+            string deep = Path.Combine(new[] { dir, "C:" }.Concat(Enumerable.Repeat(new string('d', 200), 19)).ToArray());
+            Directory.CreateDirectory(deep + "/sub");
+            File.WriteAllText(deep + "/sub/b.exe", "");
+            System.Diagnostics.Process.Start("sh", "-c \"ln -s C: '" + dir + "/C:\\' && cd " + deep + " && : > " + new string('a', 250) + ".exe\"").WaitForExit();
+            string cwd = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                using (var scan = new FileScanLib.FileScanLib(dir + "/out.fs", false)) scan.Scan(false, 'C');
+            }
+            finally { Environment.CurrentDirectory = cwd; }
+            Assert.StartsWith("b.exe\t0\t", Assert.Single(File.ReadAllLines(dir + "/out.fs")));
+            Assert.EndsWith("aaa.exe", File.ReadAllLines(dir + "/out.fs.err.txt")[0]);
+            System.Diagnostics.Process.Start("rm", "-rf " + dir).WaitForExit();
+        }
     }
 }
