@@ -67,6 +67,27 @@ namespace SolraLix.Tests
         }
 
         [Fact]
+        public void ConsoleEndsWithItsInput()
+        {
+            var console = Task.Run(() => RunConsole<ConsoleSettings>("display\n"));
+            Assert.True(console.Wait(10000), "the console went on after its input ended");
+            Assert.Contains("Set number", console.Result);
+        }
+
+        [Fact]
+        public void ConsoleLeavesAConfigFileItCannotReadAsItIs()
+        {
+            string file = Tools.PathTools.getExecutionPath("SolraLix.Tests.pcfg");
+            File.WriteAllText(file, "no protected data");
+            try
+            {
+                Assert.Contains("could not be read", RunConsole<ConsoleSettings>("set-user alice\nsave\nexit\n"));
+                Assert.Equal("no protected data", File.ReadAllText(file));
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
         public void ConsoleRejectsWhatItCannotUse()
         {
             string output = RunConsole<ConsoleSettings>("bogus\nset-port\nset-port many\nset-day Someday\nchangeset 7\nexit\n");

@@ -170,7 +170,12 @@ namespace GarreRia
           // KeyMatch sets ret on Enter, and Search sets it when a completion finds no match.
           ret = false;
 
-          if (HasPipedArguments) s = Console.ReadLine();
+          if (HasPipedArguments)
+          {
+            s = Console.ReadLine();
+            // The end of the input ends the console as exit does.
+            if (s == null) Exit();
+          }
           else
           {
             sb = new StringBuilder();
@@ -342,6 +347,8 @@ namespace GarreRia
           }
         case ConsoleKey.Spacebar:
           {
+            // A line ends one column before the buffer's edge, where the cursor cannot follow.
+            if (i + 1 >= Console.BufferWidth) break;
             pos = i;
             // The character is inserted at the buffer index under the cursor, not appended.
             sb.Insert(i - CursorStartInt, " ", 1);
@@ -379,7 +386,7 @@ namespace GarreRia
           {
             pos = i;
             // Nothing is deleted when the cursor is past the end of the text.
-            if (sb.Length >= 1 && i > CursorStartInt && i - CursorStartInt != sb.Length)
+            if (sb.Length >= 1 && i >= CursorStartInt && i - CursorStartInt != sb.Length)
             {
               sb = sb.Remove(i - CursorStartInt, 1);
 
@@ -453,6 +460,7 @@ namespace GarreRia
           }
         default:
           {
+            if (i + 1 >= Console.BufferWidth) break;
             if (i - CursorStartInt < sb.Length)
             {
               sb.Insert(i - CursorStartInt, cki.KeyChar.ToString(), 1);
@@ -532,7 +540,7 @@ namespace GarreRia
               hideChars = cmd.HideChars;
             }
 
-            if (("set-" + pi.Name.ToLower()).Equals(v))
+            if (("set-" + pi.Name.ToLower()).Equals(element))
             {
               string val2 = null;
               object o = pi.GetValue(s);
@@ -811,7 +819,7 @@ namespace GarreRia
         DataProtection<int, T> dp = new DataProtection<int, T>();
         dict = dp.Unprotect(PathTools.getExecutionPath(getConfigFileName()));
         // When the current set is gone the lowest number is selected, otherwise set 0. The setter
-        // throws if that key is missing, and the catch swallows it along with any load failure.
+        // throws if that key is missing, and the catch swallows it.
         if (dict != null && dict.Keys != null && dict.Keys.Count != 0 && !dict.ContainsKey(CurCred))
         {
           CurCred = dict.Keys.Min();
@@ -822,6 +830,13 @@ namespace GarreRia
         }
       }
       catch (Exception) { }
+      // A file that exists but cannot be read is left as it is: the console ends before a save
+      // could overwrite its sets.
+      if (dict == null && File.Exists(PathTools.getExecutionPath(getConfigFileName())))
+      {
+        Console.WriteLine("The config file {0} could not be read and is left as it is.", getConfigFileName());
+        Exit();
+      }
       // A null result from Unprotect is replaced with an empty dictionary.
       if (dict == null) { dict = new Dictionary<int, T>(); }
 
