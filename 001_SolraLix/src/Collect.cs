@@ -449,14 +449,15 @@ namespace SolraLix
 
                 string ProductKey = CalcRegistry(DigitalProductId);
                 // When the key from DigitalProductId decodes to the all-B pattern,
-                // DigitalProductId4 is decoded instead. If that value is absent, the all-B string
-                // is stored as it is.
+                // DigitalProductId4 is decoded instead: its key starts at byte 808, which skipping
+                // 756 bytes moves to the 52 that CalcRegistry reads. If that value is absent, the
+                // all-B string is stored as it is.
                 if (ProductKey == "BBBBB-BBBBB-BBBBB-BBBBB-BBBBB")
                 {
                     DigitalProductId = (byte[])Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DigitalProductId4", null);
                     if (DigitalProductId != null)
                     {
-                        ProductKey = CalcRegistry(DigitalProductId);
+                        ProductKey = CalcRegistry(DigitalProductId.Skip(756).ToArray());
 
                     }
 
@@ -694,7 +695,7 @@ namespace SolraLix
 
                     // The WinNT provider entry supplies UserFlags, which the principal objects
                     // below do not expose.
-                    var root = new DirectoryEntry("WinNT://" + Environment.MachineName);
+                    using var root = new DirectoryEntry("WinNT://" + Environment.MachineName);
                     using (PrincipalContext context = new PrincipalContext(ContextType.Machine))
                     {
                         using (UserPrincipal qbeUser = new UserPrincipal(context))
@@ -721,7 +722,7 @@ namespace SolraLix
                                             HomeDirectory = user.HomeDirectory ?? string.Empty,
                                             HomeDirDrive = user.HomeDrive ?? string.Empty
                                         };
-                                        var user2 = root.Children.Find(mluser.Name);
+                                        using var user2 = root.Children.Find(mluser.Name);
                                         // A user is listed only when the WinNT entry and its
                                         // UserFlags value are found. Accounts without them are
                                         // dropped along with their groups.
@@ -2397,10 +2398,10 @@ namespace SolraLix
             {
                 // Searches the whole subtree through the PDC role owner. When an attribute has
                 // several values, the last one read is kept.
-                DirectorySearcher wsearcher = domain.PdcRoleOwner.GetDirectorySearcher();
+                using DirectorySearcher wsearcher = domain.PdcRoleOwner.GetDirectorySearcher();
                 wsearcher.Filter = "(objectClass=organizationalUnit)";
                 wsearcher.SearchScope = SearchScope.Subtree;
-                SearchResultCollection result = wsearcher.FindAll();
+                using SearchResultCollection result = wsearcher.FindAll();
                 if (result == null)
                 {
                     return;

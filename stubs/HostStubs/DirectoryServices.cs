@@ -47,7 +47,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -56,6 +56,7 @@ namespace System.DirectoryServices
         public Guid Guid { get; internal set; }
         public DirectoryEntries Children { get { return new DirectoryEntries(this); } }
         public PropertyCollection Properties { get { return new PropertyCollection(values); } }
+        public void Dispose() { }
     }
 
     public class ResultPropertyValueCollection : ReadOnlyCollectionBase
@@ -86,9 +87,10 @@ namespace System.DirectoryServices
         public ResultPropertyCollection Properties { get; private set; }
     }
 
-    public class SearchResultCollection : ReadOnlyCollectionBase
+    public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
     {
         internal SearchResultCollection(IEnumerable<SearchResult> results) { InnerList.AddRange(results.ToArray()); }
+        public void Dispose() { }
     }
 
     public class DirectorySearcher : IDisposable

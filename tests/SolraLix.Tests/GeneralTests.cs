@@ -64,15 +64,15 @@ namespace SolraLix.Tests
                 p.Value = value;
         }
 
-        /// <summary>A 164-byte DigitalProductId whose bytes 52 to 66 hold the key ("" gives zeros).</summary>
-        private static byte[] Blob(string key)
+        /// <summary>A DigitalProductId whose 15 bytes from at (52; 808 in DigitalProductId4) hold the key ("" gives zeros).</summary>
+        private static byte[] Blob(string key, int at = 52)
         {
-            var blob = new byte[164];
+            var blob = new byte[at + 112];
             blob[0] = 164;
             foreach (char c in key.Replace("-", ""))
             {
                 int carry = "BCDFGHJKMPQRTVWXY2346789".IndexOf(c);
-                for (int i = 52; i < 67; i++, carry >>= 8) blob[i] = (byte)(carry += blob[i] * 24);
+                for (int i = at; i < at + 15; i++, carry >>= 8) blob[i] = (byte)(carry += blob[i] * 24);
             }
             return blob;
         }
@@ -163,7 +163,7 @@ namespace SolraLix.Tests
         public void Registry_ProductKeyAndInstallDate(string dpid, string dpid4, int? installDate, string key)
         {
             Reg(NT, "DigitalProductId", dpid == null ? null : Blob(dpid));
-            Reg(NT, "DigitalProductId4", dpid4 == null ? null : Blob(dpid4));
+            Reg(NT, "DigitalProductId4", dpid4 == null ? null : Blob(dpid4, 808));
             Reg(NT, "InstallDate", installDate);
 
             MachineFull g = General();
