@@ -23,6 +23,8 @@ namespace Tools
     }
     public static void AddOrUpdate(string key, string value)
     {
+      // my.ini is loaded first, or the values added here would keep it from ever being read.
+      initMyini(key, null);
       if (myIniDict == null)
       {
         lock (Log)
@@ -55,7 +57,7 @@ namespace Tools
         lock (Log)
         {
           string myIni = Environment.ExpandEnvironmentVariables(MyINIFileName);
-          if (File.Exists(myIni))
+          if (myIniDict == null && File.Exists(myIni))
           {
             Log.Info("Load {0}", myIni);
             myIniDict = new ConcurrentDictionary<String, String>();

@@ -13,7 +13,9 @@ namespace Tools
     {
       try
       {
-        var result = new System.Management.ManagementObjectSearcher("select SerialNumber from Win32_Bios").Get().Cast<System.Management.ManagementObject>().First();
+        using var searcher = new System.Management.ManagementObjectSearcher("select SerialNumber from Win32_Bios");
+        using var results = searcher.Get();
+        using var result = results.Cast<System.Management.ManagementObject>().First();
         if (result == null) return string.Empty;
         var properties = result.Properties;
         if (properties == null) return string.Empty;

@@ -47,7 +47,7 @@ namespace Tools
       XmlDocument defaultConfig = null;
       if (customSettings != null && customSettings.Any())
       {
-        string customSettingNodeString = string.Join(string.Empty, customSettings.Select(p => string.Format("<add key=\"{0}\" value=\"{1}\" />", p.Key, p.Value)));
+        string customSettingNodeString = string.Join(string.Empty, customSettings.Select(p => string.Format("<add key=\"{0}\" value=\"{1}\" />", System.Security.SecurityElement.Escape(p.Key), System.Security.SecurityElement.Escape(p.Value))));
         string customSetting = string.Format("<configuration><appSettings>{0}</appSettings></configuration>", customSettingNodeString);
         customConfig = new XmlDocument();
         customConfig.LoadXml(customSetting);

@@ -24,6 +24,7 @@ namespace Tools
         store.Close();
         return retCertCol;
       }
+      store.Close();
       if (storeLocation == StoreLocation.CurrentUser)
       {
         return FindCerts(thumbprint, StoreLocation.LocalMachine);  

@@ -142,7 +142,10 @@ namespace Tools
                     // pass headers must add their own User-Agent if one is needed.
                     if (header == null)
                     {
-                        var useragent = String.Format("{1}/{0}", Assembly.GetCallingAssembly().GetName().Version.ToString(), Assembly.GetCallingAssembly().GetName().Name);
+                        // In this async method the calling assembly would be the runtime's own, so the
+                        // application is named.
+                        var app = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+                        var useragent = String.Format("{1}/{0}", app.GetName().Version.ToString(), app.GetName().Name);
 
                         client.DefaultRequestHeaders.Add("User-Agent", useragent);
                     }

@@ -21,7 +21,7 @@ namespace Tools
             Log.Debug("StartCPL24ScriptInventory");
             try
             {
-                Process myProcess = new Process();
+                using Process myProcess = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.CreateNoWindow = false;
                 startInfo.WorkingDirectory = PathTools.getExecutionPath().TrimEnd('\\');
@@ -66,7 +66,7 @@ namespace Tools
                     return;
                 }
 
-                Process myProcess = new Process();
+                using Process myProcess = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.CreateNoWindow = true;
                 startInfo.WorkingDirectory = PathTools.getExecutionPath("\\PS\\PSTools\\").TrimEnd('\\');

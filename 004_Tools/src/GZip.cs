@@ -66,7 +66,7 @@ namespace Tools
             using (MemoryStream ms = new MemoryStream())
             {
                 // A missing file throws to the caller, since nothing here catches it.
-                using (FileStream fs = new FileStream(pFilePath, FileMode.Open))
+                using (FileStream fs = new FileStream(pFilePath, FileMode.Open, FileAccess.Read))
                 {
                     using (GZipStream Compress = new GZipStream(ms, CompressionMode.Compress))
                     { 

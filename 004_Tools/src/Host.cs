@@ -31,11 +31,12 @@ namespace Tools
                 scope.Connect();
                 //Query system for the hardware UUID
                 var query = new System.Management.ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct");
-                var searcher = new System.Management.ManagementObjectSearcher(scope, query);
+                using var searcher = new System.Management.ManagementObjectSearcher(scope, query);
+                using var results = searcher.Get();
 
-                foreach (var m in searcher.Get())
+                foreach (var m in results)
                 {
-                    var mo = m as System.Management.ManagementObject;
+                    using var mo = m as System.Management.ManagementObject;
                     var ret = mo.Properties["UUID"].Value;
                     if (ret != null)
                     {

@@ -242,7 +242,7 @@ namespace Tools
             
             if(ipAddressPieces.Length != 4)
             {
-                ret = uint.MaxValue << (32 - Int32.Parse(ipAddressPieces[0]));
+                ret = (uint)((ulong)uint.MaxValue << (32 - Int32.Parse(ipAddressPieces[0])));
             }
             else
             {

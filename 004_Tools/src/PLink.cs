@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Text;
 using Log;
@@ -24,9 +25,13 @@ namespace Tools
         {
             Log.Debug("PLink GetInfo {0}", cmd);
             stringBuilder = new StringBuilder();
+            // The password reaches plink in a file of this user's, not on its command line, which
+            // every local user can read.
+            string pwfile = Path.GetTempFileName();
             try
             {
-                Process p = new Process();
+                File.WriteAllText(pwfile, pwd);
+                using Process p = new Process();
 				ProcessStartInfo info = new ProcessStartInfo();
 
                 info.CreateNoWindow = false;
@@ -36,21 +41,24 @@ namespace Tools
                 info.FileName = "plink.exe";
                 info.UseShellExecute = false;
                 if(batch) {
-                    info.Arguments = string.Format("-ssh -batch -pw {0} {1} {2}", pwd, host, cmd);
+                    info.Arguments = string.Format("-ssh -batch -pwfile \"{0}\" {1} {2}", pwfile, host, cmd);
                     info.RedirectStandardOutput = true;
                     info.RedirectStandardInput = true;
                     info.RedirectStandardError = true;
                 } else {
                     info.UseShellExecute = true;
-                    info.Arguments = string.Format("-ssh -pw {0} {1} {2}", pwd, host, cmd);
+                    info.Arguments = string.Format("-ssh -pwfile \"{0}\" {1} {2}", pwfile, host, cmd);
                 }
 
                 p.StartInfo = info;
                 Log.Debug("Start {0} in Path {1} or environmentpath", info.FileName, info.WorkingDirectory);
                 p.OutputDataReceived += new DataReceivedEventHandler(p_OutputDataReceived);
+                p.ErrorDataReceived += new DataReceivedEventHandler(p_ErrorDataReceived);
                 p.Start();
                 if(batch) {   
                     p.BeginOutputReadLine();
+                    // stderr is drained too, or a child that fills its pipe blocks for ever.
+                    p.BeginErrorReadLine();
                 }
                 p.WaitForExit();
                 Log.Debug("ExitCode: {0}", p.ExitCode);
@@ -65,6 +73,10 @@ namespace Tools
                 // Log our error
                 Log.Error("Error on PLink execution: {0}", ex);
             }
+            finally
+            {
+                File.Delete(pwfile);
+            }
             return null;
         }
 
@@ -72,6 +84,12 @@ namespace Tools
             if(e!=null && e.Data != null && stringBuilder !=null) {
                 stringBuilder.Append(e.Data);
                 stringBuilder.Append("\r\n");
+            }
+        }
+
+        private void p_ErrorDataReceived(object sender, DataReceivedEventArgs e) {
+            if(e!=null && e.Data != null) {
+                Log.Info("{0}", e.Data);
             }
         }
 

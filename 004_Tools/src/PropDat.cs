@@ -12,7 +12,7 @@ namespace Tools
 	{
 
         private static Log.Log Log = new Log.Log(MethodBase.GetCurrentMethod().DeclaringType);
-        private static string path = System.Environment.ExpandEnvironmentVariables("%WINDIR%\\cpl24prop.dat");
+        private string path = System.Environment.ExpandEnvironmentVariables("%WINDIR%\\cpl24prop.dat");
 
         List<string> CPL24PropDat;
 
@@ -37,6 +37,7 @@ namespace Tools
                 catch(Exception e)
                 {
                     Log.Error("Error on Reading the CPL24prop.dat at {0}. Error: {1}", path, e.Message);
+                    throw;
                 }
             }
             else

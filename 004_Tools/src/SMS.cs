@@ -108,7 +108,7 @@ namespace Tools
             using (WebClient client = new WebClient()) 
             {
                 XmlDocument xml = new XmlDocument();
-                string request = string.Format("<request><text>{0}</text>{1}{2}</request>", msg, toDataXML, _from);
+                string request = string.Format("<request><text>{0}</text>{1}{2}</request>", System.Security.SecurityElement.Escape(msg), toDataXML, _from);
                 Log.Debug("request: {0}", request);
                 client.Headers.Add("X-Version", "1");
                 client.Headers.Add("Content-Type", "application/xml");

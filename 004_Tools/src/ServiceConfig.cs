@@ -40,6 +40,8 @@ namespace Tools
         {
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             var connectionStSection = config.GetSection("connectionStrings") as ConnectionStringsSection;
+            // The sample is added once; adding it again would fail.
+            if (connectionStSection.ConnectionStrings["OracleReferenceSystem"] != null) return;
             var testconn = new ConnectionStringSettings();
             testconn.ConnectionString = "Data Source=DEV;User Id=DC;Password=<password>;";
             testconn.Name = "OracleReferenceSystem";

@@ -28,6 +28,9 @@ namespace Tools {
             if(!time.HasValue) {
                 return;
             }
+            if(timer != null) {
+                timer.Dispose();
+            }
             timer = new TimeScheduler(this, (DateTime)time, -1L, 1L);
             timer.start();
         }
@@ -73,7 +76,7 @@ namespace Tools {
         public virtual bool WaitForExit(int timeout = -1) 
 		{
             doStop();
-			return timer.WaitForExit(timeout);
+			return timer != null && timer.WaitForExit(timeout);
 		}
     }
 
@@ -211,7 +214,7 @@ namespace Tools {
             TimeSpan remaining = this._scheduledTime.Subtract(DateTime.Now);
             string remainingFormated = string.Format("{0} day(s) {1} hour(s) {2} minute(s) {3} seconds(s)",remaining.Days,remaining.Hours,remaining.Minutes,remaining.Seconds);
             Log.Info("Task Scheduled in: {0}",remainingFormated);
-            int due =  System.Convert.ToInt32(remaining.TotalMilliseconds);
+            long due =  System.Convert.ToInt64(remaining.TotalMilliseconds);
             this.change(Math.Max(due,0), -1);
         }
         public void change(long due, long interval)

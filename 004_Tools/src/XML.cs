@@ -29,6 +29,8 @@ namespace Tools
             {
                 for (int i = 0; i < 0x20; ++i)
                 {
+                    // Tab, line feed and carriage return are valid XML characters and stay.
+                    if (i == 0x09 || i == 0x0A || i == 0x0D) continue;
                     String hexaVal = i.ToString("X");
                     if (hexaVal.Length != 2)
                         hexaVal = String.Format("0{0}", hexaVal);
@@ -62,7 +64,7 @@ namespace Tools
                     schemaSet.Add(schemaPair.Value, new XmlTextReader(GetStreamFromString(Tools.Resource.ResourceManager.GetString(resString))));
                 }
                 else
-                    schemaSet.Add(schemaPair.Value, new XmlTextReader(schemaPair.Key));
+                    using (var reader = new XmlTextReader(schemaPair.Key)) schemaSet.Add(schemaPair.Value, reader);
             }
             bool errors = false;
             if (xmlDocument.Document.Root.GetDefaultNamespace() == null || String.IsNullOrEmpty(xmlDocument.Document.Root.GetDefaultNamespace().ToString()) ||
@@ -199,7 +201,7 @@ namespace Tools
                         KeyValuePair<String, String>[] CSPPairs = new KeyValuePair<string, string>[defCustomNS.Length];
                         for (int i = 0; i < defCustomNS.Length; i++)
                             CustomNameSpaces.TryGetValue(defCustomNS[i], out CSPPairs[i]);
-                        if (verifyXML(xmlDocument, CSPPairs))
+                        if (CSPPairs.All(p => p.Key != null) && verifyXML(xmlDocument, CSPPairs))
                             return "C" + currDefKeyIndex;
                     }
                 }

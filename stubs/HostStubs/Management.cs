@@ -58,7 +58,7 @@ namespace System.Management
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal readonly List<KeyValuePair<string, object>> values = new List<KeyValuePair<string, object>>();
 
@@ -83,6 +83,8 @@ namespace System.Management
         public PropertyDataCollection Properties { get { return new PropertyDataCollection(this); } }
 
         public object GetPropertyValue(string name) { return this[name]; }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject
@@ -106,14 +108,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> rows;
         internal ManagementObjectCollection(IEnumerable<ManagementObject> rows) { this.rows = rows.ToList(); }
         public IEnumerator GetEnumerator() { return rows.GetEnumerator(); }
+        public void Dispose() { }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ManagementScope scope;
         private readonly ObjectQuery query;
@@ -130,6 +133,8 @@ namespace System.Management
         {
             return new ManagementObjectCollection(Wmi.Query(scope == null ? null : scope.Path, query.QueryString));
         }
+
+        public void Dispose() { }
     }
 
     public static class ManagementDateTimeConverter

@@ -100,6 +100,20 @@ namespace SolraLix.Tests
             Assert.False(job.IsRunning());
         }
 
+        [Fact]
+        public void TimeSchedulerElement_RunAtFarAheadReplacesTheEarlierTime()
+        {
+            var job = new Job();
+            Assert.False(job.WaitForExit(0));
+            job.RunAt(DateTime.Now.AddSeconds(1));
+            // 30 days hold more milliseconds than an int; this time replaces the one before.
+            job.RunAt(DateTime.Now.AddDays(30));
+            Thread.Sleep(1500);
+            Assert.Empty(job.Runs);
+            job.Dispose();
+            Assert.False(job.WaitForExit(0));
+        }
+
         [Theory]
         [InlineData("FIXED_RATE")]
         [InlineData("FIXED_DELAY")]

@@ -121,7 +121,7 @@ namespace SolraLix.Tests
         }
 
         [Theory]
-        [InlineData("<a>&#x1F;&#x0A;</a>", "<a></a>")]
+        [InlineData("<a>&#x1F;&#x0A;</a>", "<a>&#x0A;</a>")]
         [InlineData("<a>&#x20;</a>", "<a>&#x20;</a>")]
         public void RemoveInvalidHexaDropsControlCharacterReferences(string xml, string cleaned)
         {

@@ -85,12 +85,12 @@ namespace SolraLix.Tests
         }
 
         [Theory]
-        [InlineData("SolraLix", "from=SolraLix to=[4917012345]")]
-        [InlineData(" ", "from= to=[4917012345]")]
+        [InlineData("SolraLix", "from=SolraLix to=[4917012345] text=hi & <you>")]
+        [InlineData(" ", "from= to=[4917012345] text=hi & <you>")]
         public void SmsSendsTheSenderIdOnlyWhenSet(string senderId, string told)
         {
             Assert.StartsWith("POST message -> " + told, With("SMSBaseUrl", server.Url + "rest/", () => With("SenderID", senderId, () =>
-                server.Told(() => new SMS("tok").sendSMS("hi", "4917012345")))));
+                server.Told(() => new SMS("tok").sendSMS("hi & <you>", "4917012345")))));
         }
 
         [Theory]
@@ -213,6 +213,12 @@ namespace SolraLix.Tests
                 string options = "-P " + port + " -hostkey " + Shell("ssh-keygen -lf " + dir + "/key.pub -E sha256").Split(' ')[1];
                 Assert.Equal("hello\r\nsolralix\r\n", With("unused", null, () => plink.getInfo("echo hello; id -un"), "SOLRALIX_PLINK_OPTIONS", options, bin));
                 Assert.Null(With("unused", null, () => plink.getInfo("exit 3"), "SOLRALIX_PLINK_OPTIONS", options, bin));
+                // The password is on no command line that ps shows.
+                Assert.DoesNotContain(password, With("unused", null, () => plink.getInfo("ps -eo args"), "SOLRALIX_PLINK_OPTIONS", options, bin));
+                // More error output than a pipe holds does not block the command.
+                var flood = Task.Run(() => With("unused", null, () => plink.getInfo("head -c 200000 /dev/zero >&2; echo done"), "SOLRALIX_PLINK_OPTIONS", options, bin));
+                Assert.True(flood.Wait(30000), "plink blocked on its error output");
+                Assert.Equal("done\r\n", flood.Result);
             }
             finally
             {

@@ -55,7 +55,7 @@ namespace SolraLix.Tests
         {
             // A fresh domain: AppConfig loads my.ini once, on first use, when UseMyINI is true in its config.
             var config = Path.GetTempFileName();
-            Assert.Equal("from my.ini|a=b|from config|", Isolated.Run(i => i.MyIni(Data("my.ini")), config));
+            Assert.Equal("from my.ini|a=b|from config||added", Isolated.Run(i => i.MyIni(Data("my.ini")), config));
             File.Delete(config);
         }
 
@@ -64,7 +64,7 @@ namespace SolraLix.Tests
         {
             var config = Path.GetTempFileName();
             var r = Isolated.Run(i => i.Service(), config);
-            Assert.Equal("Data Source=inv|Inv|Inv|null", r);
+            Assert.Equal("Data Source=inv|Inv|Inv|null|null", r);
             var added = XDocument.Load(config).Descendants("add").Single(e => (string)e.Attribute("name") == "OracleReferenceSystem");
             Assert.Equal("Data Source=DEV;User Id=DC;Password=<password>;", (string)added.Attribute("connectionString"));
             File.Delete(config);
@@ -86,14 +86,17 @@ namespace SolraLix.Tests
             public string MyIni(string ini)
             {
                 AppConfig.MyINIFileName = ini;
+                // A value added before the first read leaves my.ini to be loaded all the same.
+                AppConfig.AddOrUpdate("Added", "added");
                 return string.Join("|", AppConfig.getStringValue("Greeting"), AppConfig.getStringValue("Pair"),
-                    AppConfig.getStringValue("Kept"), AppConfig.getStringValue("# Greeting"));
+                    AppConfig.getStringValue("Kept"), AppConfig.getStringValue("# Greeting"), AppConfig.getStringValue("Added"));
             }
 
             public string Service()
             {
                 return string.Join("|", ServiceConfig.GetConnectionStringByName("Inv"), ServiceConfig.GetConnectionSettingByName(null).Name,
-                    string.Join(",", ServiceConfig.ListDBConnections()), ServiceConfig.GetConnectionStringByName("Missing") ?? "null");
+                    string.Join(",", ServiceConfig.ListDBConnections()), ServiceConfig.GetConnectionStringByName("Missing") ?? "null",
+                    ServiceConfig.GetConnectionStringByName("Missing") ?? "null");
             }
         }
 
@@ -113,6 +116,8 @@ namespace SolraLix.Tests
         {
             var custom = new Dictionary<string, string> { { "Port", "8080" }, { "Server", "old-default" }, { "Mine", "custom" } };
             AssertMerged(ConfigMerger.MergeSettings(Data("merge.config"), custom, Data("default.config")), "new-default");
+            string conn = "Data Source=\"a&b\";Password=<x>";
+            Assert.Equal(conn, ConfigMerger.MergeSettings(null, new Dictionary<string, string> { { "Conn", conn } }).SelectSingleNode("//add/@value").Value);
         }
 
         static void AssertMerged(XmlDocument doc, string server)
@@ -296,7 +301,10 @@ namespace SolraLix.Tests
             Assert.Equal(text, GZip.Unzip(zipped));
             var file = Path.GetTempFileName();
             File.WriteAllText(file, text);
-            Assert.Equal(text, GZip.Unzip(GZip.GetZippedBytesFromFile(file)));
+            // An immutable file may be read, but not opened for writing, even by root.
+            System.Diagnostics.Process.Start("chattr", "+i " + file).WaitForExit();
+            try { Assert.Equal(text, GZip.Unzip(GZip.GetZippedBytesFromFile(file))); }
+            finally { System.Diagnostics.Process.Start("chattr", "-i " + file).WaitForExit(); }
             File.Delete(file);
             Assert.Throws<FileNotFoundException>(() => GZip.GetZippedBytesFromFile(file));
         }
