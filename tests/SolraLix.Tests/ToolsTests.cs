@@ -473,7 +473,8 @@ namespace SolraLix.Tests
         public void FileScan_AFileItCannotReadLeavesTheRestOfItsFolderToBeScanned()
         {
             // Drive C is "C:" in the current directory; Mono lists it as "C:\" and reads it as "C:/".
-            // Deep in it, a.exe's full path is longer than the system takes: its length cannot be read.
+            // Deep in it, a file of 250 a's has a full path longer than the system takes: its length
+            // cannot be read.
             var dir = TempDir();
             string deep = Path.Combine(new[] { dir, "C:" }.Concat(Enumerable.Repeat(new string('d', 200), 19)).ToArray());
             Directory.CreateDirectory(deep + "/sub");
