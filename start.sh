@@ -5,7 +5,7 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
 dotnet build SolraLix.slnx -c Release -nologo -v q >/dev/null
-app=$root/001_SolraLix/bin/Release/net48
+app=$root/SolraLix/bin/Release/net48
 export WINDIR=$root/out/windir COMPUTERNAME=${COMPUTERNAME:-SRV01} USERDOMAIN=${USERDOMAIN:-CORP} USERNAME=${USERNAME:-admin} USERDNSDOMAIN=${USERDNSDOMAIN:-corp.example} MONO_IOMAP=all
 export SOLRALIX_HOST=${SOLRALIX_HOST:-$root/stubs/host.xml}
 mkdir -p "$WINDIR/TEMP/SI"

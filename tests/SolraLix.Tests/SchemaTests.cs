@@ -15,7 +15,7 @@ using Xunit;
 namespace SolraLix.Tests
 {
     /// <summary>
-    /// The schemas of 004_Tools/Schemas (copied to the output and embedded as Tools.Resource):
+    /// The schemas of Tools/Schemas (copied to the output and embedded as Tools.Resource):
     /// Tools.XML tells a document's type by them, DataSetTools builds the import row with it.
     /// </summary>
     public class SchemaTests
