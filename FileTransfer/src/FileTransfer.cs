@@ -203,8 +203,7 @@ namespace FileTransfer
                     // failed send returns false from transferData and ends the loop without
                     // retrying.
                     data = File.ReadAllText(filename, Encoding.UTF8);
-                    var res=transferData(data);
-                    return res;
+                    return transferData(data);
                 }
                 catch (IOException e)
                 {
