@@ -67,8 +67,8 @@ namespace Tools
                     using (var reader = new XmlTextReader(schemaPair.Key)) schemaSet.Add(schemaPair.Value, reader);
             }
             bool errors = false;
-            if (xmlDocument.Document.Root.GetDefaultNamespace() == null || String.IsNullOrEmpty(xmlDocument.Document.Root.GetDefaultNamespace().ToString()) ||
-                !xmlDocument.Document.Root.GetDefaultNamespace().ToString().Equals(fileAndURIPair[fileAndURIPair.Length - 1].Value))
+            if (xmlDocument.Root.GetDefaultNamespace() == null || String.IsNullOrEmpty(xmlDocument.Root.GetDefaultNamespace().ToString()) ||
+                !xmlDocument.Root.GetDefaultNamespace().ToString().Equals(fileAndURIPair[fileAndURIPair.Length - 1].Value))
                 return false;
             xmlDocument.Validate(schemaSet, (o, e) =>
             {
@@ -80,8 +80,7 @@ namespace Tools
                 String tempString = xmlDocument.ToString();
                 if (tempString != null)
                 {
-                    int length = tempString.Length;
-                    length = Math.Min(1000, length);
+                    int length = Math.Min(1000, tempString.Length);
                     Log.Debug("Head 1000: {0}", tempString.Substring(0, length));
                 }
             }
@@ -101,7 +100,7 @@ namespace Tools
         public static String GetXMLType(XDocument xmlDocument, String xmlType, String path)
         {
             String rootnameSpace = xmlDocument.Root.GetDefaultNamespace().ToString();
-            Dictionary<String, NameSpaceHandler> hashSet = new Dictionary<String, NameSpaceHandler>();
+            Dictionary<String, NameSpaceHandler> handlers = new Dictionary<String, NameSpaceHandler>();
 
             KeyValuePair<String, String> DatatypePair = new KeyValuePair<string, string>(path + "\\Datatypes.xsd", @"http://www.schemas.example/Datatypes");
             KeyValuePair<String, String> MachinePair = new KeyValuePair<string, string>(path + "\\Machine.xsd", @"http://www.schemas.example/Machine");
@@ -116,19 +115,19 @@ namespace Tools
             KeyValuePair<String, String> ConsumptionsPair = new KeyValuePair<string, string>(path + "\\Consumptions.xsd", @"http://www.schemas.example/Consumptions");
             KeyValuePair<String, String> ComwareConfigPair = new KeyValuePair<string, string>(path + "\\ComwareConfig.xsd", @"http://www.schemas.example/ComwareConfig");
             KeyValuePair<String, String> ExchangeLicAttrPair = new KeyValuePair<string, string>(path + "\\ExchangeLicAttributes.xsd", @"http://www.schemas.example/Attributes");
-            hashSet.Add(@"http://www.schemas.example/Inventory", new NameSpaceHandler { Type = "IV", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, MachinePair, VMStatePair, ADPair, InventoryPair } });
-            hashSet.Add(@"http://www.schemas.example/DNAMaster", new NameSpaceHandler { Type = "MR", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, MasterPair } });
-            hashSet.Add(@"http://www.schemas.example/DNAObject", new NameSpaceHandler { Type = "OB", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ObjectPair } });
-            hashSet.Add(@"http://www.schemas.example/WSUS", new NameSpaceHandler { Type = "WS", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, WSUSPair } });
-            hashSet.Add(@"http://www.schemas.example/ExchangeData", new NameSpaceHandler { Type = "EX", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ExchangePair } });
-            hashSet.Add(@"http://www.schemas.example/CSP", new NameSpaceHandler { Type = "SP", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, CSPPair } });
-            hashSet.Add(@"http://www.schemas.example/Consumptions", new NameSpaceHandler { Type = "NS", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ConsumptionsPair } });
-            hashSet.Add(@"http://www.schemas.example/ComwareConfig", new NameSpaceHandler { Type = "WA", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ComwareConfigPair } });
-            hashSet.Add(@"http://www.schemas.example/Attributes", new NameSpaceHandler { Type = "AT", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ExchangeLicAttrPair } });
+            handlers.Add(@"http://www.schemas.example/Inventory", new NameSpaceHandler { Type = "IV", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, MachinePair, VMStatePair, ADPair, InventoryPair } });
+            handlers.Add(@"http://www.schemas.example/DNAMaster", new NameSpaceHandler { Type = "MR", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, MasterPair } });
+            handlers.Add(@"http://www.schemas.example/DNAObject", new NameSpaceHandler { Type = "OB", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ObjectPair } });
+            handlers.Add(@"http://www.schemas.example/WSUS", new NameSpaceHandler { Type = "WS", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, WSUSPair } });
+            handlers.Add(@"http://www.schemas.example/ExchangeData", new NameSpaceHandler { Type = "EX", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ExchangePair } });
+            handlers.Add(@"http://www.schemas.example/CSP", new NameSpaceHandler { Type = "SP", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, CSPPair } });
+            handlers.Add(@"http://www.schemas.example/Consumptions", new NameSpaceHandler { Type = "NS", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ConsumptionsPair } });
+            handlers.Add(@"http://www.schemas.example/ComwareConfig", new NameSpaceHandler { Type = "WA", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ComwareConfigPair } });
+            handlers.Add(@"http://www.schemas.example/Attributes", new NameSpaceHandler { Type = "AT", ValidationSet = new KeyValuePair<string, string>[] { DatatypePair, ExchangeLicAttrPair } });
 
-            if (xmlType == null && hashSet.ContainsKey(rootnameSpace))
+            if (xmlType == null && handlers.ContainsKey(rootnameSpace))
             {
-                NameSpaceHandler handler = hashSet[rootnameSpace];
+                NameSpaceHandler handler = handlers[rootnameSpace];
                 if (verifyXML(xmlDocument, handler.ValidationSet))
                     xmlType = handler.Type;
             }
@@ -154,9 +153,9 @@ namespace Tools
             return xmlType;
         }
 
-        private static String customXSDs(XDocument xmlDocument, String path, params KeyValuePair<String, String>[] kvp_arr)
+        private static String customXSDs(XDocument xmlDocument, String path, params KeyValuePair<String, String>[] schemaPairs)
         {
-            if (xmlDocument == null || path == null || !Directory.Exists(path) || kvp_arr == null || kvp_arr.Length == 0)
+            if (xmlDocument == null || path == null || !Directory.Exists(path) || schemaPairs == null || schemaPairs.Length == 0)
                 return null;
             String nsPath = path + "CustomXsdNS.dat";
             if (!File.Exists(nsPath))
@@ -172,22 +171,22 @@ namespace Tools
             }
             //only first time. from now all custom-schemas added to ConcurrentDictionary
             if (CustomNameSpaces.IsEmpty)
-                foreach (KeyValuePair<String, String> item in kvp_arr)
+                foreach (KeyValuePair<String, String> item in schemaPairs)
                     if (CustomNameSpaces.TryAdd(Path.GetFileName(item.Key), item))
                         Log.Debug("{0} added", Path.GetFileName(item.Key));
             //check if only default-schemas  in ConcurrentDictionary
-            if (CustomNameSpaces.Count <= kvp_arr.Length)
-                foreach (String readFile in File.ReadAllLines(nsPath))
-                    if (!String.IsNullOrWhiteSpace(readFile) && !readFile.StartsWith("#"))
+            if (CustomNameSpaces.Count <= schemaPairs.Length)
+                foreach (String line in File.ReadAllLines(nsPath))
+                    if (!String.IsNullOrWhiteSpace(line) && !line.StartsWith("#"))
                     {
-                        String[] readFileSplit = readFile.Split('=');
-                        if (readFileSplit.Length == 2)
+                        String[] lineParts = line.Split('=');
+                        if (lineParts.Length == 2)
                         {
-                            var key = readFileSplit[0];
-                            var val = readFileSplit[1];
-                            KeyValuePair<String, String> readFile_kvp = new KeyValuePair<string, string>(path + key, val);
-                            if (CustomNameSpaces.TryAdd(Path.GetFileName(readFile_kvp.Key), readFile_kvp))
-                                Log.Debug("{0} added", Path.GetFileName(readFile_kvp.Key));
+                            var key = lineParts[0];
+                            var val = lineParts[1];
+                            KeyValuePair<String, String> customPair = new KeyValuePair<string, string>(path + key, val);
+                            if (CustomNameSpaces.TryAdd(Path.GetFileName(customPair.Key), customPair))
+                                Log.Debug("{0} added", Path.GetFileName(customPair.Key));
                         }
                     }
             foreach (String defCustomKey in File.ReadAllLines(defPath))
@@ -198,10 +197,10 @@ namespace Tools
                     {
                         Char currDefKeyIndex = defCustomKeySplit[0].ToCharArray()[0];
                         String[] defCustomNS = defCustomKeySplit[1].Split(';');
-                        KeyValuePair<String, String>[] CSPPairs = new KeyValuePair<string, string>[defCustomNS.Length];
+                        KeyValuePair<String, String>[] customPairs = new KeyValuePair<string, string>[defCustomNS.Length];
                         for (int i = 0; i < defCustomNS.Length; i++)
-                            CustomNameSpaces.TryGetValue(defCustomNS[i], out CSPPairs[i]);
-                        if (CSPPairs.All(p => p.Key != null) && verifyXML(xmlDocument, CSPPairs))
+                            CustomNameSpaces.TryGetValue(defCustomNS[i], out customPairs[i]);
+                        if (customPairs.All(p => p.Key != null) && verifyXML(xmlDocument, customPairs))
                             return "C" + currDefKeyIndex;
                     }
                 }
