@@ -11,16 +11,16 @@ namespace Tools {
         private static Log.Log Log = new Log.Log(MethodBase.GetCurrentMethod().DeclaringType);
 
 		private TimeScheduler timer;
-        private int _i;
+        private int _number;
 		public TimeSchedulerElement(){
 		}
 		public TimeSchedulerElement(string name) {
 			this.timer = new TimeScheduler(this, string.Format("{0}_", name ?? this.GetType().Name));
 		}
 
-        public TimeSchedulerElement(int i) : this(null)
+        public TimeSchedulerElement(int number) : this(null)
         {
-            this._i = i;
+            this._number = number;
         }
 
         public virtual void RunAt(DateTime? time)
@@ -41,9 +41,9 @@ namespace Tools {
         }
 
 		public virtual void run() {
-			Log.Debug("{0}  start & wait",_i);
+			Log.Debug("{0}  start & wait",_number);
             System.Threading.Thread.Sleep(25*1000);
-            Log.Debug("{0} done",_i);
+            Log.Debug("{0} done",_number);
 		}
 
         public virtual void doStart()
@@ -90,7 +90,7 @@ namespace Tools {
         private long _interval;
         private long _delay;
         DateTime _scheduledTime;
-        static ConcurrentDictionary<string, int> cd = new ConcurrentDictionary<string, int>();
+        static ConcurrentDictionary<string, int> freeKeys = new ConcurrentDictionary<string, int>();
         private ITimeSchedulerElement _workElement;
         private bool wasSetToStart = false;
         private bool isRunning = false;
@@ -101,7 +101,7 @@ namespace Tools {
             this._interval = interval;
             this._delay = delay;
             this._mode = mode;
-            TimeScheduler.cd.TryAdd(usingKey, 1);
+            TimeScheduler.freeKeys.TryAdd(usingKey, 1);
         }
 
         public TimeScheduler(ITimeSchedulerElement workElement, DateTime scheduledTime, long interval, long delay = 1L) : this(workElement, interval, delay, TimeSchedulerMode.AT_SPECIFIC_TIME)
@@ -122,7 +122,7 @@ namespace Tools {
             if(this._mode.Equals(TimeSchedulerMode.AT_SPECIFIC_TIME)) {
                 this._scheduledTime = DateTime.Parse(AppConfig.getStringValue(configPrefix + "ScheduledTime"));
             }
-            TimeScheduler.cd.TryAdd(usingKey, 1);
+            TimeScheduler.freeKeys.TryAdd(usingKey, 1);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -150,7 +150,7 @@ namespace Tools {
                 throw new InvalidOperationException("You are not allowed to change this value after the Timer was started once.");
             }
             this.usingKey = key;
-            TimeScheduler.cd.TryAdd(usingKey, 1);
+            TimeScheduler.freeKeys.TryAdd(usingKey, 1);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -171,7 +171,7 @@ namespace Tools {
         private void elapsed(Object state)
         {
             int test;
-            if(TimeScheduler.cd.TryRemove(this.usingKey, out test)) {
+            if(TimeScheduler.freeKeys.TryRemove(this.usingKey, out test)) {
                 Log.Debug("Timer elapsed");
                 if(this._mode.Equals(TimeSchedulerMode.FIXED_DELAY)) {
                     this.stop();
@@ -190,7 +190,7 @@ namespace Tools {
                 if(this._mode.Equals(TimeSchedulerMode.AT_SPECIFIC_TIME)) {
                     this.nextRun();
             }
-            TimeScheduler.cd.TryAdd(usingKey,1);
+            TimeScheduler.freeKeys.TryAdd(usingKey,1);
             } else {
                 Log.Debug("inUse => skipped");
             }
@@ -204,7 +204,7 @@ namespace Tools {
                 if(init) {
                     this._scheduledTime = this._scheduledTime.AddDays(1);
                 } else {
-                    this._scheduledTime = this._scheduledTime.AddMilliseconds((double)this._interval);
+                    this._scheduledTime = this._scheduledTime.AddMilliseconds(this._interval);
                 }
                 if(this._interval < 0) {
                     return;
