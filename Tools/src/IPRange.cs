@@ -58,7 +58,7 @@ namespace Tools
 
             //split string and generate ips
             string[] ips = s.Split(new char[] { listseperator });
-            var IPSegments = new List<IPSegment>(ips.Length);
+            var segments = new List<IPSegment>(ips.Length);
             for (int i = 0; i < ips.Length; i++)
             {
                 if (ips[i] != null && !ips[i].Trim().Equals(""))
@@ -66,19 +66,19 @@ namespace Tools
                     if (!ips[i].Contains("/"))
                     {
                         var ip = new IPSegment(ips[i], null);
-                        IPSegments.Add(ip);
+                        segments.Add(ip);
                     }
                     else
                     {
                         string[] split = ips[i].Split(new char[] { '/' });
 
                         var ip = new IPSegment(split[0], split[1]);
-                        IPSegments.Add(ip);
+                        segments.Add(ip);
                     }
                 }
             }
 
-            return IPSegments.ToArray();
+            return segments.ToArray();
         }
 
         /// <summary>
@@ -215,17 +215,17 @@ namespace Tools
         public static string ToIpString(this uint value)
         {
             uint mask = 0xff000000;
-            var temp = new string[4];
+            var octets = new string[4];
             for (int i = 0; i < 4; i++)
             {
                 var masked_value = (value & mask);
-                var check = masked_value >> ((3 - i) * 8);
+                var octet = masked_value >> ((3 - i) * 8);
 
                 mask = mask >> 8;
-                temp[i] = check.ToString(CultureInfo.InvariantCulture);
+                octets[i] = octet.ToString(CultureInfo.InvariantCulture);
             }
 
-            return string.Join(".", temp);
+            return string.Join(".", octets);
         }
 
         /// <summary>

@@ -54,9 +54,9 @@ namespace Tools
             }
             // Dividing by a double keeps the fraction before rounding, and round is the number of
             // decimal places. The decimal separator follows the current culture.
-            var rountNumberBits = Math.Round(number / Math.Pow(2, bits), round);
+            var rounded = Math.Round(number / Math.Pow(2, bits), round);
 
-            return rountNumberBits + " " + prefix + "B";
+            return rounded + " " + prefix + "B";
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Tools
         /// "a" and index 1 gives "b=c". Blank input returns empty. Without the indexer, the whole
         /// value is returned for any index. Any other index ends in the catch and returns empty.
         /// </summary>
-        public static string DoIndexOf(string value, char indexer, int ReturnArray = 0)
+        public static string DoIndexOf(string value, char indexer, int returnIndex = 0)
         {
             try
             {
@@ -27,11 +27,11 @@ namespace Tools
                     return value;
                 }
 
-                 string[] path = value.Split(new char[] { indexer}, 2);
+                 string[] parts = value.Split(new char[] { indexer}, 2);
 
-                if (path[ReturnArray] != null)
+                if (parts[returnIndex] != null)
                 {
-                    return path[ReturnArray];
+                    return parts[returnIndex];
                 }
             }
             catch (Exception e)

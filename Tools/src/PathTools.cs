@@ -14,7 +14,7 @@ namespace Tools
         /// </summary>
         /// <param name="FileName"></param>
         /// <returns></returns>
-        public static string getExecutionPath(string FileName = null, params string[] f)
+        public static string getExecutionPath(string FileName = null, params string[] moreNames)
         {
             string path = AppDomain.CurrentDomain.BaseDirectory;
             if(path != null && !path.EndsWith("\\")) {
@@ -23,13 +23,13 @@ namespace Tools
                 }
             }
             if(FileName != null) path += FileName;
-            foreach(string set in f) {
+            foreach(string name in moreNames) {
                 if(path != null && !path.EndsWith("\\")) {
-                    if(set == null || !set.StartsWith("\\")) {
+                    if(name == null || !name.StartsWith("\\")) {
                         path += "\\";
                     }
                 }
-                if(set != null) path += set;
+                if(name != null) path += name;
             }
 
             return path;

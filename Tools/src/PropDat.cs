@@ -52,7 +52,7 @@ namespace Tools
         /// </summary>
         public void Write()
         {
-            File.WriteAllLines(path, CPL24PropDat.Where(Lines => !string.IsNullOrWhiteSpace(Lines)).ToArray());
+            File.WriteAllLines(path, CPL24PropDat.Where(line => !string.IsNullOrWhiteSpace(line)).ToArray());
         }
 
         /// <summary>
@@ -103,8 +103,8 @@ namespace Tools
                     {
                         if (!String.IsNullOrWhiteSpace(s))
                         {
-                            string[] RemStr = s.Split('=');
-                            if (RemStr != null && RemStr.Length > 0 && !string.IsNullOrWhiteSpace(RemStr[0])) AppConfig.remoteKVP(RemStr[0]);   
+                            string[] keyValue = s.Split('=');
+                            if (keyValue != null && keyValue.Length > 0 && !string.IsNullOrWhiteSpace(keyValue[0])) AppConfig.remoteKVP(keyValue[0]);   
                         }
                     }
                 }

@@ -87,7 +87,7 @@ namespace Tools
             return sendSMS(msg, to, string.Empty)[0];
         }
 
-        public SMSResult[] sendSMS(string msg, string to, params string[] to2)
+        public SMSResult[] sendSMS(string msg, string to, params string[] moreTo)
         {
             if (!check(to))
             {
@@ -95,9 +95,9 @@ namespace Tools
             }
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format(toFormat, to));
-            foreach (string to3 in to2)
+            foreach (string another in moreTo)
             {
-                if (check(to3)) { sb.Append(string.Format(toFormat, to3)); }
+                if (check(another)) { sb.Append(string.Format(toFormat, another)); }
             }
             return sendSMSData(msg, sb.ToString());
         }
@@ -136,7 +136,7 @@ namespace Tools
 
         private static SMSResult getResult(XmlNode curNode)
         {
-            string to = null, api = null;
+            string to = null, messageId = null;
             bool accepted = false;
             for (int i = 0; i < curNode.ChildNodes.Count; i++)
             {
@@ -151,10 +151,10 @@ namespace Tools
                 }
                 else if (curChild.Name.Equals("apiMessageId"))
                 {
-                    api = curChild.InnerXml;
+                    messageId = curChild.InnerXml;
                 }
             }
-            return new SMSResult(to, accepted, api);
+            return new SMSResult(to, accepted, messageId);
         }
 
         private bool check(string to) 
