@@ -215,7 +215,7 @@ namespace SolraLix
             tasks.Add(Computer());
             tasks.Add(Entity());
             tasks.Add(UUID());
-            tasks.Add(OperatClass());
+            tasks.Add(OperatingSystem());
             // Enviroment runs before CPU starts the ComputerSystem chain. On a machine outside a
             // domain, Enviroment first sets Domain to empty, and ComputerSystem later replaces it
             // with the workgroup name. Moving Enviroment after CPU would let the empty string
@@ -234,7 +234,7 @@ namespace SolraLix
             tasks.Add(SQLServer());
             tasks.Add(Software());
             tasks.Add(BiosSerialNumber());
-            tasks.Add(TODO());
+            tasks.Add(ClusterData());
 
             try
             {
@@ -300,7 +300,7 @@ namespace SolraLix
 
                 // Keeps the text before the first '|', trimmed. A name without '|' is only
                 // trimmed.
-                m.OS = myComputer.Info.OSFullName.ToString().Split('|')[0].Trim();
+                m.OS = myComputer.Info.OSFullName.Split('|')[0].Trim();
             }
             catch (Exception ex)
             {
@@ -324,7 +324,7 @@ namespace SolraLix
 
             }
         }
-        private async Task OperatClass()
+        private async Task OperatingSystem()
         {
             try
             {
@@ -431,9 +431,7 @@ namespace SolraLix
                 // PowerShellVersion under the engine key "3" is preferred, with the key "1" as
                 // fallback. When neither exists the version is empty, since GetValue returns null
                 // for a missing key as well as for a missing value with a null default.
-                string PSVersion = (Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\3\\PowerShellEngine", "PowerShellVersion", null) == null) ? NNToString(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine", "PowerShellVersion", null)) : NNToString(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\3\\PowerShellEngine", "PowerShellVersion", null));
-
-                m.PSVersion = PSVersion;
+                m.PSVersion = (Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\3\\PowerShellEngine", "PowerShellVersion", null) == null) ? NNToString(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine", "PowerShellVersion", null)) : NNToString(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\3\\PowerShellEngine", "PowerShellVersion", null));
             }
             catch (Exception ex)
             {
@@ -447,17 +445,17 @@ namespace SolraLix
             {
                 var DigitalProductId = (byte[])Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DigitalProductId", null);
 
-                string ProductKey = CalcRegistry(DigitalProductId);
+                string ProductKey = DecodeProductKey(DigitalProductId);
                 // When the key from DigitalProductId decodes to the all-B pattern,
                 // DigitalProductId4 is decoded instead: its key starts at byte 808, which skipping
-                // 756 bytes moves to the 52 that CalcRegistry reads. If that value is absent, the
-                // all-B string is stored as it is.
+                // 756 bytes moves to the 52 that DecodeProductKey reads. If that value is absent,
+                // the all-B string is stored as it is.
                 if (ProductKey == "BBBBB-BBBBB-BBBBB-BBBBB-BBBBB")
                 {
                     DigitalProductId = (byte[])Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DigitalProductId4", null);
                     if (DigitalProductId != null)
                     {
-                        ProductKey = CalcRegistry(DigitalProductId.Skip(756).ToArray());
+                        ProductKey = DecodeProductKey(DigitalProductId.Skip(756).ToArray());
 
                     }
 
@@ -595,10 +593,9 @@ namespace SolraLix
             }
             try
             {
-                List<DriveInfo> driveslist = new List<DriveInfo>();
                 // Only fixed drives are listed; removable, network and optical drives are left
                 // out.
-                driveslist = DriveInfo.GetDrives().Where((a) => { return a.DriveType == DriveType.Fixed; }).ToList();
+                List<DriveInfo> driveslist = DriveInfo.GetDrives().Where((a) => { return a.DriveType == DriveType.Fixed; }).ToList();
                 if (driveslist == null)
                 {
                     return;
@@ -663,15 +660,15 @@ namespace SolraLix
                         return;
                     }
 
-                    foreach (var domain in dc)
+                    foreach (var controller in dc)
                     {
-                        if (domain != null)
+                        if (controller != null)
                         {
-                            string tools = domain.ToString();
-                            var i = tools.IndexOf(".");
-                            tools = tools.Substring(0, i).ToUpper();
-                            Log.Debug("Domain Controller: {0} machine: {1}", tools, Environment.MachineName);
-                            if (Environment.MachineName.Equals(tools))
+                            string controllerName = controller.ToString();
+                            var i = controllerName.IndexOf(".");
+                            controllerName = controllerName.Substring(0, i).ToUpper();
+                            Log.Debug("Domain Controller: {0} machine: {1}", controllerName, Environment.MachineName);
+                            if (Environment.MachineName.Equals(controllerName))
                             {
 
                                 PDC = true;
@@ -830,8 +827,8 @@ namespace SolraLix
                 try
                 {
                     ManagementScope ms = new ManagementScope("\\root\\cimv2");
-                    ObjectQuery os = new ObjectQuery("select * from Win32_Processor");
-                    var winmgmts = new ManagementObjectSearcher(ms, os);
+                    ObjectQuery query = new ObjectQuery("select * from Win32_Processor");
+                    var winmgmts = new ManagementObjectSearcher(ms, query);
                     var hardware = winmgmts.Get().Cast<ManagementObject>();
                     if (hardware == null)
                     {
@@ -951,7 +948,7 @@ namespace SolraLix
                                                 cpusecond = mocpu.GetPropertyValue("SecondLevelAddressTranslationExtensions");
                                                 break;
                                             case "PowerManagementSupported":
-                                                cpupwrmgmt = cpupwrmgmt = mocpu.GetPropertyValue("PowerManagementSupported"); ;
+                                                cpupwrmgmt = mocpu.GetPropertyValue("PowerManagementSupported");
                                                 break;
                                             case "VMMonitorModeExtensions":
                                                 vmmon = mocpu.GetPropertyValue("VMMonitorModeExtensions");
@@ -1016,11 +1013,9 @@ namespace SolraLix
                                 }
 
 
-                                var OtherFamilyDescription = mocpu["OtherFamilyDescription"];
-                                mfcpud.OtherFamilyDescription = NNToString(OtherFamilyDescription);
+                                mfcpud.OtherFamilyDescription = NNToString(mocpu["OtherFamilyDescription"]);
 
-                                var Revision = mocpu["Revision"];
-                                mfcpud.Revision = NNToString(Revision);
+                                mfcpud.Revision = NNToString(mocpu["Revision"]);
 
                                 mfullcpuinfo[i] = mfcpud;
                             }
@@ -1058,7 +1053,7 @@ namespace SolraLix
 
             List<MachineFullSQLInstance> mfullsqllist = new List<MachineFullSQLInstance>();
 
-            Regex isMatch = new Regex(@"ComputerManagement[0-9][0-9]");
+            Regex computerManagementPattern = new Regex(@"ComputerManagement[0-9][0-9]");
             try
             {
 
@@ -1077,7 +1072,7 @@ namespace SolraLix
                     {
                         string currelpath = NNToString(curobj.GetPropertyValue("__Relpath"));
 
-                        if (isMatch.IsMatch(currelpath))
+                        if (computerManagementPattern.IsMatch(currelpath))
                         {
                             Log.Debug("Namespace: {0}", currelpath);
                             currelpath = currelpath.Substring(18, 20);
@@ -1312,8 +1307,8 @@ namespace SolraLix
                     {
                         return;
                     }
-                    int socket = hardware.Count();
-                    for (int count = 0; count < socket; count++)
+                    int pageFileCount = hardware.Count();
+                    for (int count = 0; count < pageFileCount; count++)
                     {
                         ManagementObject mo = hardware.ToArray().ElementAt(count);
                         if (mo != null && mo["AllocatedBaseSize"] != null)
@@ -1371,7 +1366,7 @@ namespace SolraLix
                             foreach (var mo2 in hardware2)
                             {
                                 mfnetinterface.DNSDomain = NNToString(mo2["DNSDomain"]);
-                                mfnetinterface.DHCPEnabled = (BOOLEAN)((bool)mo2["DHCPEnabled"] ? BOOLEAN.True : BOOLEAN.False);
+                                mfnetinterface.DHCPEnabled = ((bool)mo2["DHCPEnabled"] ? BOOLEAN.True : BOOLEAN.False);
                                 // A missing gateway list becomes an empty array, so
                                 // DefaultIPGateway is "" rather than null. Several gateways are
                                 // joined with ", ".
@@ -1444,22 +1439,22 @@ namespace SolraLix
                 {
                     try
                     {
-                        ManagementObjectCollection doq = new ManagementObjectSearcher("select Caption from Win32_VideoController").Get();
-                        if (doq == null)
+                        ManagementObjectCollection videoControllers = new ManagementObjectSearcher("select Caption from Win32_VideoController").Get();
+                        if (videoControllers == null)
                         {
                             return;
                         }
-                        foreach (ManagementObject mo in doq)
+                        foreach (ManagementObject mo in videoControllers)
                         {
                             if (mo != null)
                             {
-                                if (NNToString(mo["Caption"]).ToString().Contains("Hyper-V") || (m.ComputerModel.Model.Contains("Virtual Machine") && m.ComputerModel.Manufacturer.Contains("Microsoft")))
+                                if (NNToString(mo["Caption"]).Contains("Hyper-V") || (m.ComputerModel.Model.Contains("Virtual Machine") && m.ComputerModel.Manufacturer.Contains("Microsoft")))
                                 {
                                     // Hyper-V Hosts are not detected!
                                     m.Virtual = Virtual.HyperV;
                                     break;
                                 }
-                                else if (NNToString(mo["Caption"]).ToString().Contains("VMware") || (m.ComputerModel.Model.Contains("VMware Virtual Platform")))
+                                else if (NNToString(mo["Caption"]).Contains("VMware") || (m.ComputerModel.Model.Contains("VMware Virtual Platform")))
                                 {
                                     m.Virtual = Virtual.VMWare;
                                     break;
@@ -1598,7 +1593,7 @@ namespace SolraLix
         /// 67 bytes, throws inside the loop; the exception is logged and whatever was built so far
         /// is returned, which is an empty string for a null array.
         /// </summary>
-        private static string CalcRegistry(byte[] productkey)
+        private static string DecodeProductKey(byte[] productkey)
         {
             string result = "";
             // charpos counts down the 29 output positions: 25 characters plus 4 dashes.
@@ -1648,7 +1643,7 @@ namespace SolraLix
             return result;
         }
 
-        private async Task TODO()
+        private async Task ClusterData()
         {
 
             m.PRTGID = string.Empty;
@@ -1656,7 +1651,7 @@ namespace SolraLix
             {
                 m.ClusterInfos = null;
 
-                if (myComputer.Info.OSFullName.ToString().Contains("Server"))
+                if (myComputer.Info.OSFullName.Contains("Server"))
                 {
                     Log.Debug("Wir haben die Cluster Info erreicht.");
                     ManagementScope scope = new ManagementScope(@"\\root\CIMV2");
