@@ -242,7 +242,7 @@ namespace Tools
 
         // Calculate the start of the encrypted content.
         int startC = lenK + lenIV + 8;
-        var FileStream = inputStream.Length;
+        var streamLength = inputStream.Length;
 
         // Now that we know the lengths, read the encrypted
         // key and the IV from the input stream.
@@ -310,7 +310,7 @@ namespace Tools
       foreach (Module module in assembly.GetModules())
       {
         Log.Debug(module.ToString());
-        X509Certificate origCert = (module as Module).GetSignerCertificate();
+        X509Certificate origCert = module.GetSignerCertificate();
         if (origCert != null)
         {
           certificate = new X509Certificate2(origCert);

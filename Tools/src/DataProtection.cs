@@ -58,14 +58,14 @@ namespace Tools
             try
             {
                 IFormatter formatter = new BinaryFormatter();
-                using (Stream stream = new MemoryStream())
+                using (MemoryStream stream = new MemoryStream())
                 {
                     formatter.Serialize(stream, kvp);
 
                     // Unprotect must use the same entropy bytes, or decryption fails and null is
                     // returned.
                     return ProtectedData.Protect(
-                    ((MemoryStream)stream).ToArray(),
+                    stream.ToArray(),
                     this.entropy,
                     DataProtectionScope.CurrentUser
                 );
@@ -126,7 +126,7 @@ namespace Tools
 
                 KeyValuePair<K, V>[] kvp = (KeyValuePair<K, V>[])formatter.Deserialize(stream);
 
-                Dictionary<K, V> Ret = new Dictionary<K, V>();
+                Dictionary<K, V> result = new Dictionary<K, V>();
 
                 // Entries with a null key are dropped. A duplicate key makes Add throw, so the
                 // whole result becomes null.
@@ -134,10 +134,10 @@ namespace Tools
                 {
                     if (item.Key != null)
                     {
-                        Ret.Add(item.Key, item.Value);
+                        result.Add(item.Key, item.Value);
                     }
                 }
-                return Ret;
+                return result;
             }
             catch (Exception e)
             {
