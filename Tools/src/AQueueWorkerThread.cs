@@ -21,12 +21,12 @@ namespace Tools
         {
             try
             {
-                T i;
-                bool ex = this.dataItems.TryTake(out i, readTimeout);
-                notempty |= ex;
-                if(i != null) Log.Debug("Take {0} ID: {1} (Q:{2})", typeof(T).Name, i, this.dataItems.Count);
-                addAndGet(i);
-				notempty = ex;
+                T item;
+                bool taken = this.dataItems.TryTake(out item, readTimeout);
+                notempty |= taken;
+                if(item != null) Log.Debug("Take {0} ID: {1} (Q:{2})", typeof(T).Name, item, this.dataItems.Count);
+                addAndGet(item);
+				notempty = taken;
             }
             catch (System.InvalidOperationException)
             {

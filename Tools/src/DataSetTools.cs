@@ -53,8 +53,7 @@ namespace Tools
 
                 XmlDocument xml = new XmlDocument();
                 xml.LoadXml(xmldata);
-                xmltype = null;
-                xmltype = XML.GetXMLType(xml.ToXDocument(),xmltype,PathTools.getExecutionPath(null));
+                xmltype = XML.GetXMLType(xml.ToXDocument(),null,PathTools.getExecutionPath(null));
 
                 DataRow dr = dt.NewRow();
 

@@ -187,8 +187,7 @@ namespace Tools
 
         public static string PostNamedValueCollection(Uri uri, Dictionary<string, string> content, List<KeyValuePair<string, string>> header = null, System.Text.Encoding encoding = null, string mime = null)
         {
-            var Content = new FormUrlEncodedContent(content);
-            return Post(uri, Content, header, encoding, mime);
+            return Post(uri, new FormUrlEncodedContent(content), header, encoding, mime);
 
         }
 

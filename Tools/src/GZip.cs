@@ -62,7 +62,7 @@ namespace Tools
 
         public static byte[] GetZippedBytesFromFile(string pFilePath)
         {
-            byte[] Ret = null;
+            byte[] result = null;
             using (MemoryStream ms = new MemoryStream())
             {
                 // A missing file throws to the caller, since nothing here catches it.
@@ -75,11 +75,11 @@ namespace Tools
                     }
                     // Read only after the GZip stream is disposed, so the output includes the
                     // trailer.
-                    Ret =  ms.ToArray();
+                    result =  ms.ToArray();
                     
                 }
             }
-            return Ret;
+            return result;
         }
 
     }

@@ -18,17 +18,17 @@ namespace Tools
         public static string GenerateRandomString(int length, string allowedChars = simple)
         {
             char[] chars = new char[length];
-            byte[] rd = new byte[length];
+            byte[] randomBytes = new byte[length];
             char[] allowedCharArray = allowedChars.ToCharArray();
             using (var rng = new RNGCryptoServiceProvider())
             {
-                rng.GetBytes(rd);
+                rng.GetBytes(randomBytes);
             }
             
             for (int pos = 0; pos < chars.Length; pos++)
             {
 
-                int allowedCharPosition = rd[pos] % allowedCharArray.Length;
+                int allowedCharPosition = randomBytes[pos] % allowedCharArray.Length;
 
                 //fill the current password character with the char the array offers at this position, the position is variable because we use the random number as position
                 chars[pos] = allowedCharArray[allowedCharPosition];
