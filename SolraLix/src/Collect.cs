@@ -1738,8 +1738,7 @@ namespace SolraLix
         {
             try
             {
-                VMStateElement result = new VMStateElement();
-                result = ExecPowerShell();
+                VMStateElement result = ExecPowerShell();
                 Log.Debug("amount of VMs: {0}", result.VMlist.Count);
                 if (result.VMlist.Count == 0)
                 {
@@ -1794,9 +1793,7 @@ namespace SolraLix
 
                                         if (relatedprops != null && relatedprops.Name != null && relatedprops.Value != null)
                                         {
-                                            string tools;
-                                            tools = relatedprops.Name;
-                                            switch (tools)
+                                            switch (relatedprops.Name)
                                             {
                                                 case "Reservation":
                                                     long reservevalue;
@@ -1856,9 +1853,7 @@ namespace SolraLix
                             foreach (PropertyData prop in properties)
                             {
 
-                                string tools;
-                                tools = prop.Name;
-                                switch (tools)
+                                switch (prop.Name)
                                 {
                                     case "BIOSGUID":
                                         vm.BiosGuid = prop.Value.ToString().Replace("{", string.Empty).Replace("}", string.Empty);
@@ -1887,7 +1882,7 @@ namespace SolraLix
 
                         try
                         {
-                            var query2 = new ObjectQuery(string.Format("Select * from Msvm_VirtualSystemManagementService"));
+                            var query2 = new ObjectQuery("Select * from Msvm_VirtualSystemManagementService");
                             var searcher2 = new ManagementObjectSearcher(scope, query2);
 
                             var collection2 = searcher2.Get();
@@ -2012,10 +2007,10 @@ namespace SolraLix
                                                                     if (xpathnav != null)
                                                                     {
                                                                         xpathnav = xpathnav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()");
-                                                                        if (!string.IsNullOrEmpty(xpathnav.Value.ToString()))
+                                                                        if (!string.IsNullOrEmpty(xpathnav.Value))
                                                                         {
 
-                                                                            vm.computerName = xpathnav.Value.ToString().ToLower();
+                                                                            vm.computerName = xpathnav.Value.ToLower();
                                                                         }
                                                                     }
                                                                     var xpathnav2 = XMLextend.CreateNavigator();
@@ -2024,7 +2019,7 @@ namespace SolraLix
                                                                     {
                                                                         xpathnav2 = xpathnav2.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()");
                                                                         Log.Debug("Virtual machine {0} DNS Betreiebssystem is: {1}", Name, xpathnav2.Value);
-                                                                        if (!string.IsNullOrEmpty(xpathnav2.Value.ToString()))
+                                                                        if (!string.IsNullOrEmpty(xpathnav2.Value))
                                                                         {
                                                                             vminfo.OS_System = xpathnav2.Value;
                                                                         }
@@ -2070,8 +2065,7 @@ namespace SolraLix
                                                                         {
                                                                             if (mem != null && mem.Name != null && mem.Value != null)
                                                                             {
-                                                                                string tools = mem.Name;
-                                                                                switch (tools)
+                                                                                switch (mem.Name)
                                                                                 {
                                                                                     case "Size":
                                                                                         long DiskSize = long.Parse(mem.Value.ToString());
@@ -2208,11 +2202,10 @@ namespace SolraLix
 
                             List<VMStateElementVMInfoDisk> diskArray = new List<VMStateElementVMInfoDisk>();
 
-                            Hashtable hashtable = new Hashtable();
                             // An output item that is not a Hashtable throws InvalidCastException,
                             // which is caught below, so the method returns null and drops VMs read
                             // before it.
-                            hashtable = (Hashtable)vmsettings.BaseObject;
+                            Hashtable hashtable = (Hashtable)vmsettings.BaseObject;
 
                             if (hashtable != null)
                             {
@@ -2715,7 +2708,7 @@ namespace SolraLix
                                                 // gives Enabled True, 514 gives False. A value that
                                                 // does not parse counts as 0, which means enabled.
                                                 bool b = !Convert.ToBoolean(iIn & 0x02);
-                                                user.Enabled = (BOOLEAN)(b ? BOOLEAN.True : BOOLEAN.False);
+                                                user.Enabled = b ? BOOLEAN.True : BOOLEAN.False;
                                             }
 
                                             break;
@@ -2749,7 +2742,7 @@ namespace SolraLix
                                                     {
                                                         if (a != null)
                                                         {
-                                                            ADContentElementUserADAttribute attribut = new ADContentElementUserADAttribute() { name = att.ToString() };
+                                                            ADContentElementUserADAttribute attribut = new ADContentElementUserADAttribute() { name = att };
                                                             // An attribute whose name contains "SID" is read as
                                                             // a binary SID. A LASTLOGON value of zero is
                                                             // skipped; the continue moves on to the next value
@@ -2831,12 +2824,11 @@ namespace SolraLix
                             }
                             foreach (GroupPrincipal gResult in results)
                             {
-                                GroupPrincipal gr = gResult;
                                 if (gResult == null || gResult.GetType() != typeof(GroupPrincipal))
                                 {
                                     return;
                                 }
-                                foreach (Principal fResult in gr.GetMembers(true))
+                                foreach (Principal fResult in gResult.GetMembers(true))
                                 {
                                     ADContentElementMembership adMembership = new ADContentElementMembership
                                     {
