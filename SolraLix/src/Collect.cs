@@ -1781,19 +1781,19 @@ namespace SolraLix
                         VMStateElementVMInfo vminfo = new VMStateElementVMInfo { Hypervisor = "Hyper-V", Miscellaneous = new List<Miscellaneous>(), Disks = new List<VMStateElementVMInfoDisk>() };
 
                         //Memory Reservation and NumberOfProcessors
-                        ManagementObjectCollection relatedpath = baseObject.GetRelated("Msvm_MemorySettingData");
-                        if (relatedpath != null)
+                        ManagementObjectCollection memorySettings = baseObject.GetRelated("Msvm_MemorySettingData");
+                        if (memorySettings != null)
                         {
-                            foreach (ManagementObject prop in relatedpath)
+                            foreach (ManagementObject memorySetting in memorySettings)
                             {
-                                if (prop != null && prop.Properties != null)
+                                if (memorySetting != null && memorySetting.Properties != null)
                                 {
-                                    foreach (PropertyData relatedprops in prop.Properties)
+                                    foreach (PropertyData property in memorySetting.Properties)
                                     {
 
-                                        if (relatedprops != null && relatedprops.Name != null && relatedprops.Value != null)
+                                        if (property != null && property.Name != null && property.Value != null)
                                         {
-                                            switch (relatedprops.Name)
+                                            switch (property.Name)
                                             {
                                                 case "Reservation":
                                                     long reservevalue;
@@ -1801,30 +1801,30 @@ namespace SolraLix
                                                     // bytes: 4096 becomes 4294967296. A value that does
                                                     // not parse skips only that property, because
                                                     // continue applies to the enclosing foreach.
-                                                    if (!long.TryParse(relatedprops.Value.ToString(), out reservevalue)) { continue; }
+                                                    if (!long.TryParse(property.Value.ToString(), out reservevalue)) { continue; }
                                                     vminfo.Miscellaneous.Add(new Miscellaneous()
                                                     {
-                                                        Key = relatedprops.Name,
+                                                        Key = property.Name,
                                                         Value = (reservevalue * Math.Pow(1024, 2)).ToString()
                                                     });
 
                                                     break;
                                                 case "VirtualQuantity":
                                                     long QuantityValueLong;
-                                                    if (!long.TryParse(relatedprops.Value.ToString(), out QuantityValueLong)) { continue; }
+                                                    if (!long.TryParse(property.Value.ToString(), out QuantityValueLong)) { continue; }
                                                     vminfo.Miscellaneous.Add(new Miscellaneous()
                                                     {
-                                                        Key = relatedprops.Name,
+                                                        Key = property.Name,
                                                         Value = (QuantityValueLong * Math.Pow(1024, 2)).ToString()
                                                     });
 
                                                     break;
                                                 case "Limit":
                                                     long limitvalue;
-                                                    if (!long.TryParse(relatedprops.Value.ToString(), out limitvalue)) { continue; }
+                                                    if (!long.TryParse(property.Value.ToString(), out limitvalue)) { continue; }
                                                     vminfo.Miscellaneous.Add(new Miscellaneous()
                                                     {
-                                                        Key = relatedprops.Name,
+                                                        Key = property.Name,
                                                         Value = (limitvalue * Math.Pow(1024, 2)).ToString()
                                                     });
 
@@ -1833,8 +1833,8 @@ namespace SolraLix
                                                 case "InstanceID":
                                                     vminfo.Miscellaneous.Add(new Miscellaneous()
                                                     {
-                                                        Key = relatedprops.Name,
-                                                        Value = relatedprops.Value.ToString()
+                                                        Key = property.Name,
+                                                        Value = property.Value.ToString()
                                                     });
                                                     break;
 
@@ -1889,16 +1889,16 @@ namespace SolraLix
 
                             if (collection2 != null)
                             {
-                                foreach (ManagementObject baseObject2 in collection2)
+                                foreach (ManagementObject managementService in collection2)
                                 {
 
-                                    if (baseObject2 != null)
+                                    if (managementService != null)
                                     {
-                                        ManagementBaseObject inParams = baseObject2.GetMethodParameters("GetSummaryInformation");
+                                        ManagementBaseObject inParams = managementService.GetMethodParameters("GetSummaryInformation");
 
                                         inParams["RequestedInformation"] = new uint[] { 1, 4, 103, 112, 0 };
 
-                                        ManagementBaseObject outParams = baseObject2.InvokeMethod("GetSummaryInformation", inParams, null);
+                                        ManagementBaseObject outParams = managementService.InvokeMethod("GetSummaryInformation", inParams, null);
 
                                         // Only a zero ReturnValue is read. Any other value leaves
                                         // RAM, VCPU and MemoryUsage unset for this VM.
@@ -1955,12 +1955,12 @@ namespace SolraLix
 
                             if (collection3 != null)
                             {
-                                foreach (ManagementObject baseObject3 in collection3)
+                                foreach (ManagementObject computerSystem in collection3)
                                 {
 
-                                    if (baseObject3 != null && baseObject3.Properties != null)
+                                    if (computerSystem != null && computerSystem.Properties != null)
                                     {
-                                        foreach (PropertyData prop in baseObject3.Properties)
+                                        foreach (PropertyData prop in computerSystem.Properties)
                                         {
                                             if (prop != null && prop.Name != null && prop.Value != null && prop.Name.Equals("EnabledState"))
                                             {
@@ -1982,7 +1982,7 @@ namespace SolraLix
                                             // Guest key-value data is read only from running VMs.
                                             if (vm.VirtualMachineState == "Running")
                                             {
-                                                var providers = baseObject3.GetRelated("Msvm_KvpExchangeComponent");
+                                                var providers = computerSystem.GetRelated("Msvm_KvpExchangeComponent");
 
                                                 if (providers != null)
                                                 {
@@ -1995,8 +1995,8 @@ namespace SolraLix
                                                                 if (exchangeItem != null)
                                                                 {
 
-                                                                    var XMLextend = new XPathDocument(new StringReader(exchangeItem));
-                                                                    var xpathnav = XMLextend.CreateNavigator();
+                                                                    var exchangeDocument = new XPathDocument(new StringReader(exchangeItem));
+                                                                    var xpathnav = exchangeDocument.CreateNavigator();
 
                                                                     // The first query only confirms that this exchange
                                                                     // item is the FullyQualifiedDomainName entry. The
@@ -2013,7 +2013,7 @@ namespace SolraLix
                                                                             vm.computerName = xpathnav.Value.ToLower();
                                                                         }
                                                                     }
-                                                                    var xpathnav2 = XMLextend.CreateNavigator();
+                                                                    var xpathnav2 = exchangeDocument.CreateNavigator();
                                                                     xpathnav2 = xpathnav2.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'OSName']");
                                                                     if (xpathnav2 != null)
                                                                     {
@@ -2078,8 +2078,8 @@ namespace SolraLix
                                                                                         // 0.
                                                                                         int SubStart = mem.Value.ToString().LastIndexOf(@"\") + 1;
                                                                                         int SubLength = mem.Value.ToString().Length - SubStart;
-                                                                                        string disk1 = mem.Value.ToString().Substring(SubStart, SubLength);
-                                                                                        hardDisk.Name = disk1;
+                                                                                        string fileName = mem.Value.ToString().Substring(SubStart, SubLength);
+                                                                                        hardDisk.Name = fileName;
                                                                                         break;
                                                                                     default:
                                                                                         break;
@@ -2278,10 +2278,10 @@ namespace SolraLix
                                                 // Unlike the WMI path, duplicate names are kept, and
                                                 // a Size that does not parse leaves Diskspace at its
                                                 // default.
-                                                object[] Disk = (object[])entry.Value;
-                                                for (int i = 0; i < Disk.Length; i++)
+                                                object[] disks = (object[])entry.Value;
+                                                for (int i = 0; i < disks.Length; i++)
                                                 {
-                                                    Hashtable htable = (Hashtable)Disk[i];
+                                                    Hashtable htable = (Hashtable)disks[i];
                                                     if (htable != null)
                                                     {
                                                         VMStateElementVMInfoDisk hardDisk = new VMStateElementVMInfoDisk();
@@ -2349,11 +2349,11 @@ namespace SolraLix
                 {
                     Domain domain = Domain.GetComputerDomain();
                     string pdcname = domain.PdcRoleOwner.Name;
-                    var i = pdcname.IndexOf(".");
-                    pdcname = pdcname.Substring(0, i).ToUpper();
-                    string cpucname = Environment.MachineName;
-                    Log.Debug("Primary Domain Controller: {0} name of maschine: {1}", pdcname, cpucname);
-                    if (pdcname.Equals(cpucname) || AppConfig.getBoolValue("CPDoReadAD", false))
+                    var dotIndex = pdcname.IndexOf(".");
+                    pdcname = pdcname.Substring(0, dotIndex).ToUpper();
+                    string machineName = Environment.MachineName;
+                    Log.Debug("Primary Domain Controller: {0} name of maschine: {1}", pdcname, machineName);
+                    if (pdcname.Equals(machineName) || AppConfig.getBoolValue("CPDoReadAD", false))
                     {
                         ad.AD = NNToString(domain.GetDirectoryEntry().Guid);
                         // Local date, a literal "T", then local time with its UTC offset, in the
@@ -2391,40 +2391,40 @@ namespace SolraLix
             {
                 // Searches the whole subtree through the PDC role owner. When an attribute has
                 // several values, the last one read is kept.
-                using DirectorySearcher wsearcher = domain.PdcRoleOwner.GetDirectorySearcher();
-                wsearcher.Filter = "(objectClass=organizationalUnit)";
-                wsearcher.SearchScope = SearchScope.Subtree;
-                using SearchResultCollection result = wsearcher.FindAll();
-                if (result == null)
+                using DirectorySearcher searcher = domain.PdcRoleOwner.GetDirectorySearcher();
+                searcher.Filter = "(objectClass=organizationalUnit)";
+                searcher.SearchScope = SearchScope.Subtree;
+                using SearchResultCollection results = searcher.FindAll();
+                if (results == null)
                 {
                     return;
                 }
-                foreach (SearchResult sr in result)
+                foreach (SearchResult sr in results)
                 {
                     if (sr != null)
                     {
                         ADContentElementOU adOU = new ADContentElementOU();
 
-                        foreach (var pr4 in sr.Properties["objectguid"])
+                        foreach (var value in sr.Properties["objectguid"])
                         {
-                            if (pr4 != null)
+                            if (value != null)
                             {
-                                var guid = new Guid((byte[])pr4);
+                                var guid = new Guid((byte[])value);
                                 adOU.objectGUID = guid.ToString();
                             }
                         }
-                        foreach (var pr5 in sr.Properties["distinguishedname"])
+                        foreach (var value in sr.Properties["distinguishedname"])
                         {
-                            if (pr5 != null)
+                            if (value != null)
                             {
-                                adOU.distinguishedName = pr5.ToString();
+                                adOU.distinguishedName = value.ToString();
                             }
                         }
-                        foreach (var pr6 in sr.Properties["name"])
+                        foreach (var value in sr.Properties["name"])
                         {
-                            if (pr6 != null)
+                            if (value != null)
                             {
-                                adOU.Name = pr6.ToString();
+                                adOU.Name = value.ToString();
                             }
                         }
 
@@ -2448,28 +2448,28 @@ namespace SolraLix
             //Get deleted User
             try
             {
-                DirectorySearcher deleted = domain.PdcRoleOwner.GetDirectorySearcher();
-                deleted.Filter = "(&(isDeleted=TRUE)(objectclass=user))";
+                DirectorySearcher searcher = domain.PdcRoleOwner.GetDirectorySearcher();
+                searcher.Filter = "(&(isDeleted=TRUE)(objectclass=user))";
                 // Deleted objects are returned only when Tombstone is set; the isDeleted filter
                 // alone would match nothing.
-                deleted.Tombstone = true;
-                SearchResultCollection result = deleted.FindAll();
-                if (result != null)
+                searcher.Tombstone = true;
+                SearchResultCollection results = searcher.FindAll();
+                if (results != null)
                 {
-                    foreach (SearchResult sr in result)
+                    foreach (SearchResult sr in results)
                     {
                         ADContentElementDeletedObject delobj = new ADContentElementDeletedObject();
-                        foreach (var pr3 in sr.Properties["objectguid"])
+                        foreach (var value in sr.Properties["objectguid"])
                         {
-                            if (pr3 != null)
+                            if (value != null)
                             {
-                                var guid = new Guid((byte[])pr3);
+                                var guid = new Guid((byte[])value);
                                 delobj.objectGUID = guid.ToString();
                             }
                         }
-                        foreach (var pr4 in sr.Properties["whenchanged"])
+                        foreach (var value in sr.Properties["whenchanged"])
                         {
-                            delobj.whenChanged = (DateTime)pr4;
+                            delobj.whenChanged = (DateTime)value;
                         }
                         delobjlist.Add(delobj);
                     }
@@ -2702,13 +2702,13 @@ namespace SolraLix
                                         case "useraccountcontrol":
                                             foreach (var value in pr.Value as ResultPropertyValueCollection)
                                             {
-                                                int iIn;
-                                                int.TryParse(value.ToString(), out iIn);
+                                                int accountControl;
+                                                int.TryParse(value.ToString(), out accountControl);
                                                 // Bit 0x02 set means the account is disabled: 512
                                                 // gives Enabled True, 514 gives False. A value that
                                                 // does not parse counts as 0, which means enabled.
-                                                bool b = !Convert.ToBoolean(iIn & 0x02);
-                                                user.Enabled = b ? BOOLEAN.True : BOOLEAN.False;
+                                                bool enabled = !Convert.ToBoolean(accountControl & 0x02);
+                                                user.Enabled = enabled ? BOOLEAN.True : BOOLEAN.False;
                                             }
 
                                             break;
@@ -2731,25 +2731,25 @@ namespace SolraLix
                                         char paramDel = ';';
                                         string[] attributes = adAttributes.Split(paramDel);
                                         List<ADContentElementUserADAttribute> attrlist = new List<ADContentElementUserADAttribute>();
-                                        foreach (var att in attributes)
+                                        foreach (var attributeName in attributes)
                                         {
-                                            if (att != null)
+                                            if (attributeName != null)
                                             {
-                                                ResultPropertyValueCollection attvar = sru.Properties[att];
-                                                if (attvar != null)
+                                                ResultPropertyValueCollection values = sru.Properties[attributeName];
+                                                if (values != null)
                                                 {
-                                                    foreach (var a in attvar)
+                                                    foreach (var attributeValue in values)
                                                     {
-                                                        if (a != null)
+                                                        if (attributeValue != null)
                                                         {
-                                                            ADContentElementUserADAttribute attribut = new ADContentElementUserADAttribute() { name = att };
+                                                            ADContentElementUserADAttribute attribut = new ADContentElementUserADAttribute() { name = attributeName };
                                                             // An attribute whose name contains "SID" is read as
                                                             // a binary SID. A LASTLOGON value of zero is
                                                             // skipped; the continue moves on to the next value
                                                             // only.
                                                             if (attribut.name.ToUpper().Contains("SID"))
                                                             {
-                                                                byte[] bytes = (byte[])a;
+                                                                byte[] bytes = (byte[])attributeValue;
                                                                 attribut.Value = new SecurityIdentifier(bytes, 0).ToString();
 
 
@@ -2758,17 +2758,17 @@ namespace SolraLix
                                                             {
                                                                 //skip if value is zero!
 
-                                                                long ZeroCheck; long.TryParse(a.ToString(), out ZeroCheck);
+                                                                long ZeroCheck; long.TryParse(attributeValue.ToString(), out ZeroCheck);
                                                                 if (ZeroCheck == 0)
                                                                 {
                                                                     continue;
                                                                 }
-                                                                attribut.Value = a.ToString();
+                                                                attribut.Value = attributeValue.ToString();
                                                             }
                                                             else
                                                             {
 
-                                                                attribut.Value = a.ToString();
+                                                                attribut.Value = attributeValue.ToString();
                                                             }
                                                             attrlist.Add(attribut);
                                                         }
@@ -2814,26 +2814,26 @@ namespace SolraLix
                     // group.
                     using (GroupPrincipal group = new GroupPrincipal(groupContext) { Name = "Billing*" })
                     {
-                        using (PrincipalSearcher pS = new PrincipalSearcher(group))
+                        using (PrincipalSearcher searcher = new PrincipalSearcher(group))
                         {
 
-                            PrincipalSearchResult<Principal> results = pS.FindAll();
+                            PrincipalSearchResult<Principal> results = searcher.FindAll();
                             if (results == null)
                             {
                                 return;
                             }
-                            foreach (GroupPrincipal gResult in results)
+                            foreach (GroupPrincipal foundGroup in results)
                             {
-                                if (gResult == null || gResult.GetType() != typeof(GroupPrincipal))
+                                if (foundGroup == null || foundGroup.GetType() != typeof(GroupPrincipal))
                                 {
                                     return;
                                 }
-                                foreach (Principal fResult in gResult.GetMembers(true))
+                                foreach (Principal member in foundGroup.GetMembers(true))
                                 {
                                     ADContentElementMembership adMembership = new ADContentElementMembership
                                     {
-                                        groupGUID = NNToString(gResult.Guid),
-                                        memberGUID = NNToString(fResult.Guid)
+                                        groupGUID = NNToString(foundGroup.Guid),
+                                        memberGUID = NNToString(member.Guid)
                                     };
                                     //Test if ADMemberShip exist already!
                                     memberships.TryAdd(adMembership, default(byte));
@@ -2864,9 +2864,9 @@ namespace SolraLix
                 {
                     // An empty GroupPrincipal used as the query example matches every group in the
                     // domain.
-                    using (PrincipalSearcher pS = new PrincipalSearcher(new GroupPrincipal(groupContext)))
+                    using (PrincipalSearcher searcher = new PrincipalSearcher(new GroupPrincipal(groupContext)))
                     {
-                        PrincipalSearchResult<Principal> results = pS.FindAll();
+                        PrincipalSearchResult<Principal> results = searcher.FindAll();
                         if (results == null)
                         {
                             return;
@@ -2914,7 +2914,7 @@ namespace SolraLix
                     Directory.CreateDirectory(directory);
                 }
                 FileScanLib.FileScanLib fsl = new FileScanLib.FileScanLib(filepath, false);
-                var devices = string.Empty;
+                var driveLetters = string.Empty;
                 foreach (DriveInfo drive in DriveInfo.GetDrives())
                 {
                     // IsReady is checked first because DriveFormat throws on a drive that is not
@@ -2925,12 +2925,12 @@ namespace SolraLix
                         {
                             // One letter per drive: drives C and D give "CD", which is passed on
                             // as { 'C', 'D' }.
-                            devices += drive.Name.Substring(0, 1);
+                            driveLetters += drive.Name.Substring(0, 1);
                         }
                     }
                 }
 
-                fsl.Scan(false, devices.ToArray());
+                fsl.Scan(false, driveLetters.ToArray());
 
                 // The whole output file is read into memory. Any exception in this method faults
                 // the task, and GetData then sets Filescan to null.
@@ -2975,18 +2975,18 @@ namespace SolraLix
             // ADData, VMMData and GeneralData contain no await, so each finishes on this thread
             // before the next line runs. SharePointData can continue after its first await.
             Task<byte[]> filescan = FileScanData();
-            Task<ADContentElement> Aschnc_AD = ADData();
-            Task<VMStateElement> Aschnc_VMS = VMMData();
-            Task<MachineFull> Aschnc_Full = GeneralData();
-            Task<MachineSite[]> Aschnc_SP = SharePointData();
+            Task<ADContentElement> adTask = ADData();
+            Task<VMStateElement> vmmTask = VMMData();
+            Task<MachineFull> generalTask = GeneralData();
+            Task<MachineSite[]> sharePointTask = SharePointData();
 
             //Add functions that are running asynchronously without any synchr part
 
             tasks.Add(filescan);
-            tasks.Add(Aschnc_AD);
-            tasks.Add(Aschnc_VMS);
-            tasks.Add(Aschnc_Full);
-            tasks.Add(Aschnc_SP);
+            tasks.Add(adTask);
+            tasks.Add(vmmTask);
+            tasks.Add(generalTask);
+            tasks.Add(sharePointTask);
 
             var inv = new InventoryData
             {
@@ -3048,10 +3048,10 @@ namespace SolraLix
             // Each part is taken only if it completed without a fault. A faulted part is sent as
             // null while the others are still reported.
             machine.Filescan = filescan.IsCompleted && !filescan.IsFaulted ? filescan.Result : null;
-            machine.AD = Aschnc_AD.IsCompleted && !Aschnc_AD.IsFaulted ? Aschnc_AD.Result : null;
-            machine.VMM = Aschnc_VMS.IsCompleted && !Aschnc_VMS.IsFaulted ? Aschnc_VMS.Result : null;
-            machine.General = Aschnc_Full.IsCompleted && !Aschnc_Full.IsFaulted ? Aschnc_Full.Result : null;
-            machine.SharePoint = Aschnc_SP.IsCompleted && !Aschnc_SP.IsFaulted ? Aschnc_SP.Result : null;
+            machine.AD = adTask.IsCompleted && !adTask.IsFaulted ? adTask.Result : null;
+            machine.VMM = vmmTask.IsCompleted && !vmmTask.IsFaulted ? vmmTask.Result : null;
+            machine.General = generalTask.IsCompleted && !generalTask.IsFaulted ? generalTask.Result : null;
+            machine.SharePoint = sharePointTask.IsCompleted && !sharePointTask.IsFaulted ? sharePointTask.Result : null;
 
             foreach (var task in tasks)
             {
@@ -3080,8 +3080,8 @@ namespace SolraLix
         private void CollectLogErros()
         {
 
-            string ErrorList = string.Empty;
-            string log = null;
+            string errorEntry = string.Empty;
+            string logText = null;
             string[] logFileCollection = Directory.GetFiles(PathTools.getExecutionPath(), "SolraLix*.log*");
             string[] logLines = null;
             char[] columnDelimiters = { ' ', '\t' };
@@ -3098,13 +3098,13 @@ namespace SolraLix
 
                         using (StreamReader reader = new StreamReader(stream))
                         {
-                            if (string.IsNullOrWhiteSpace(log))
+                            if (string.IsNullOrWhiteSpace(logText))
                             {
-                                log = reader.ReadToEnd();
+                                logText = reader.ReadToEnd();
                             }
                             else
                             {
-                                log = log + "\r\n" + reader.ReadToEnd();
+                                logText = logText + "\r\n" + reader.ReadToEnd();
                             }
 
                         }
@@ -3113,12 +3113,12 @@ namespace SolraLix
 
                 }
             }
-            if (!string.IsNullOrWhiteSpace(log))
+            if (!string.IsNullOrWhiteSpace(logText))
             {
-                logLines = log.Split(lineDelimiters, StringSplitOptions.RemoveEmptyEntries);
+                logLines = logText.Split(lineDelimiters, StringSplitOptions.RemoveEmptyEntries);
 
             }
-            log = null;
+            logText = null;
 
             if (logLines == null || string.IsNullOrWhiteSpace(logLines[0]))
             {
@@ -3129,33 +3129,33 @@ namespace SolraLix
                 DateTime parsed; DateTime.TryParse(logLines[i].Split(columnDelimiters)[0], out parsed);
                 if (DateTime.Compare(parsed, DateTime.Now.AddDays(-14)) < 0)
                 {
-                    foreach (string s in logLines)
+                    foreach (string line in logLines)
                     {
-                        if (!string.IsNullOrWhiteSpace(s) && !s.Contains("WARN") && !s.Contains("DEBUG") && !s.Contains("INFO"))
+                        if (!string.IsNullOrWhiteSpace(line) && !line.Contains("WARN") && !line.Contains("DEBUG") && !line.Contains("INFO"))
                         {
-                            if (s.Contains("ERROR"))
+                            if (line.Contains("ERROR"))
                             {
-                                if (!string.IsNullOrWhiteSpace(ErrorList))
+                                if (!string.IsNullOrWhiteSpace(errorEntry))
                                 {
-                                    if (ErrorList.Length > 200)
+                                    if (errorEntry.Length > 200)
                                     {
-                                        ErrorList = ErrorList.Substring(0, 199);
+                                        errorEntry = errorEntry.Substring(0, 199);
                                     }
-                                    errors.Add(ErrorList);
+                                    errors.Add(errorEntry);
                                 }
-                                ErrorList = s;
+                                errorEntry = line;
                             }
                             else
                             {
-                                ErrorList = ErrorList + "\r\n" + s;
+                                errorEntry = errorEntry + "\r\n" + line;
                             }
 
 
                         }
                     }
-                    if (!string.IsNullOrWhiteSpace(ErrorList))
+                    if (!string.IsNullOrWhiteSpace(errorEntry))
                     {
-                        errors.Add(ErrorList.Length > 200 ? ErrorList.Substring(0, 199) : ErrorList);
+                        errors.Add(errorEntry.Length > 200 ? errorEntry.Substring(0, 199) : errorEntry);
                     }
                     foreach (string logfile in logFileCollection)
                     {
@@ -3193,9 +3193,9 @@ namespace SolraLix
 
             try
             {
-                var query = new ManagementObjectSearcher("select PartOfDomain from Win32_ComputerSystem").Get().Cast<ManagementObject>();
+                var computerSystems = new ManagementObjectSearcher("select PartOfDomain from Win32_ComputerSystem").Get().Cast<ManagementObject>();
                 ManagementObject mo =
-                    query.First();
+                    computerSystems.First();
                 IsPartOfDomain = (bool)mo["PartOfDomain"];
             }
             catch (Exception e)
