@@ -60,7 +60,7 @@ namespace GarreRia
     private Dictionary<int, string> list_last_cmds = new Dictionary<int, string>();
     StringBuilder sb = new StringBuilder();
 
-    string s = string.Empty;
+    string line = string.Empty;
     /// <summary>
     /// This is the prompt width. A cursor column minus this value gives the index into the line
     /// buffer.
@@ -68,7 +68,7 @@ namespace GarreRia
     private static int CursorStartInt;
 
     List<char> c = new List<char>();
-    LastCMDs ds = new LastCMDs();
+    LastCMDs history = new LastCMDs();
 
     static PropertyInfo[] GetPropertyInfos()
     {
@@ -90,7 +90,7 @@ namespace GarreRia
     /// </summary>
     private static int WindowWidth { get { return Console.WindowWidth > 0 ? Console.WindowWidth : 80; } }
 
-    private volatile bool controlbool = true;
+    private volatile bool running = true;
 
     private string _tuiName;
     public TuiBase(string tuiName)
@@ -148,7 +148,7 @@ namespace GarreRia
       Clear();
     }
 
-    private bool HasPipedArguments;
+    private bool HasPipedInput;
     public void RunTUI(TextReader pin, TextWriter pout)
     { 
       try
@@ -158,62 +158,58 @@ namespace GarreRia
 
         // Console.ReadKey cannot be used on redirected input, so piped input is read a whole line
         // at a time.
-        HasPipedArguments = Console.IsInputRedirected;
+        HasPipedInput = Console.IsInputRedirected;
 
         Hello();
-        while (controlbool == true)
+        while (running == true)
         {
-          string cur = string.Format("{0}>", curCred);
-          CursorStartInt = cur.Length;
+          string prompt = string.Format("{0}>", curCred);
+          CursorStartInt = prompt.Length;
 
-          Console.Write(cur);
+          Console.Write(prompt);
           // KeyMatch sets ret on Enter, and Search sets it when a completion finds no match.
           ret = false;
 
-          if (HasPipedArguments)
+          if (HasPipedInput)
           {
-            s = Console.ReadLine();
+            line = Console.ReadLine();
             // The end of the input ends the console as exit does.
-            if (s == null) Exit();
+            if (line == null) Exit();
           }
           else
           {
             sb = new StringBuilder();
             do
             {
-              int ls = Console.CursorLeft;
-
               // A key that ended tab cycling in DoubleTab is replayed here so that it is not lost.
               if (DoubleKey == null || !DoubleKey.Item2)
               {
-                var cki = Console.ReadKey(true);
-                KeyMatch(cki);
+                KeyMatch(Console.ReadKey(true));
               }
               else
               {
-                var cki = DoubleKey.Item1; 
-                KeyMatch(cki);
+                KeyMatch(DoubleKey.Item1);
                 DoubleKey = null;
               }
             }
             while (!ret);
 
-            s = sb.ToString();
+            line = sb.ToString();
           }
 
-          if (string.IsNullOrWhiteSpace(s) == false)
+          if (string.IsNullOrWhiteSpace(line) == false)
           {
-            string[] temp = s.Split(' ');
-            if (temp == null || temp.Length == 0 || temp[0] == null)
+            string[] words = line.Split(' ');
+            if (words == null || words.Length == 0 || words[0] == null)
             {
-              Console.WriteLine(string.Format("Command {0} not successful.", s));
+              Console.WriteLine(string.Format("Command {0} not successful.", line));
               continue;
             }
 
-            string cmd = temp[0].ToLower();
+            string cmd = words[0].ToLower();
             // The argument is everything after the first space, with inner spacing kept. For
             // "set-name a  b" it is "a  b".
-            string arg = string.Join(" ", temp, 1, temp.Length - 1);
+            string arg = string.Join(" ", words, 1, words.Length - 1);
 
             ExecutorType et;
             if (list_valid_cmds.TryGetValue(cmd, out et) == false)
@@ -332,31 +328,31 @@ namespace GarreRia
     bool ret;
     private void KeyMatch(ConsoleKeyInfo cki)
     {
-      int i = Console.CursorLeft;
+      int column = Console.CursorLeft;
 
       //https://msdn.microsoft.com/en-us/library/system.consolekey%28v=vs.110%29.aspx?f=255&MSPPError=-2147217396
       switch (cki.Key)
       {
         case ConsoleKey.Enter:
           {
-            ds.Add(sb.ToString());
+            history.Add(sb.ToString());
             ret = true;
             Console.WriteLine();
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.Spacebar:
           {
             // A line ends one column before the buffer's edge, where the cursor cannot follow.
-            if (i + 1 >= Console.BufferWidth) break;
-            pos = i;
+            if (column + 1 >= Console.BufferWidth) break;
+            pos = column;
             // The character is inserted at the buffer index under the cursor, not appended.
-            sb.Insert(i - CursorStartInt, " ", 1);
+            sb.Insert(column - CursorStartInt, " ", 1);
 
             ClearCurrentConsoleLine();
             Console.Write(sb.ToString());
             Console.SetCursorPosition(pos + 1, Console.CursorTop);
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.F3:
@@ -367,77 +363,76 @@ namespace GarreRia
             {
               ret = Search(sb.ToString().Trim(), true);
             }
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.Tab:
           {
             if (sb.Length > 0)
             {
-              ret = true;
               // Search returns true only when nothing matches, which submits the typed text as it
               // stands.
               ret = Search(sb.ToString().Trim());
             }
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.Delete:
           {
-            pos = i;
+            pos = column;
             // Nothing is deleted when the cursor is past the end of the text.
-            if (sb.Length >= 1 && i >= CursorStartInt && i - CursorStartInt != sb.Length)
+            if (sb.Length >= 1 && column >= CursorStartInt && column - CursorStartInt != sb.Length)
             {
-              sb = sb.Remove(i - CursorStartInt, 1);
+              sb = sb.Remove(column - CursorStartInt, 1);
 
               ClearCurrentConsoleLine();
               Console.Write(sb.ToString());
               Console.SetCursorPosition(pos, Console.CursorTop);
             }
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.Backspace:
           {
-            pos = i;
-            if (sb.Length >= 1 && i > CursorStartInt)
+            pos = column;
+            if (sb.Length >= 1 && column > CursorStartInt)
             {
               // The character left of the cursor is at index column - prompt - 1.
-              sb = sb.Remove(i - (CursorStartInt + 1), 1);
+              sb = sb.Remove(column - (CursorStartInt + 1), 1);
 
               ClearCurrentConsoleLine();
               Console.Write(sb.ToString());
               Console.SetCursorPosition(pos - 1, Console.CursorTop);
             }
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.LeftArrow:
           {
-            if (i > CursorStartInt)
+            if (column > CursorStartInt)
             {
-              Console.SetCursorPosition(i - 1, Console.CursorTop);
+              Console.SetCursorPosition(column - 1, Console.CursorTop);
             }
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.RightArrow:
           {
-            if (sb.Length > (i - CursorStartInt))
+            if (sb.Length > (column - CursorStartInt))
             {
-              Console.SetCursorPosition(i + 1, Console.CursorTop);
+              Console.SetCursorPosition(column + 1, Console.CursorTop);
             }
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
         case ConsoleKey.UpArrow:
           {
             // An entry equal to the current line is skipped, so one press shows a different
             // command.
-            string s = ds.UpLastCMDValue;
+            string s = history.UpLastCMDValue;
             if (s.Equals(sb.ToString()))
             {
-              s = ds.UpLastCMDValue;
+              s = history.UpLastCMDValue;
             }
 
             sb = new StringBuilder(s);
@@ -447,10 +442,10 @@ namespace GarreRia
           }
         case ConsoleKey.DownArrow:
           {
-            string s = ds.DownLastCMDValue;
+            string s = history.DownLastCMDValue;
             if (s.Equals(sb.ToString()))
             {
-              s = ds.DownLastCMDValue;
+              s = history.DownLastCMDValue;
             }
 
             sb = new StringBuilder(s);
@@ -460,10 +455,10 @@ namespace GarreRia
           }
         default:
           {
-            if (i + 1 >= Console.BufferWidth) break;
-            if (i - CursorStartInt < sb.Length)
+            if (column + 1 >= Console.BufferWidth) break;
+            if (column - CursorStartInt < sb.Length)
             {
-              sb.Insert(i - CursorStartInt, cki.KeyChar.ToString(), 1);
+              sb.Insert(column - CursorStartInt, cki.KeyChar.ToString(), 1);
             }
             else
             {
@@ -472,9 +467,9 @@ namespace GarreRia
 
             ClearCurrentConsoleLine();
             Console.Write(sb.ToString());
-            Console.SetCursorPosition(i+1, Console.CursorTop);
+            Console.SetCursorPosition(column+1, Console.CursorTop);
 
-            ds.RsetKeys();
+            history.RsetKeys();
             break;
           }
       }
@@ -497,11 +492,11 @@ namespace GarreRia
     /// Returns true only when no command matches. One match completes in place and several start
     /// DoubleTab cycling. Spaces, NUL and backspace characters are stripped from the prefix.
     /// </summary>
-    private bool Search(string v, bool fill = false)
+    private bool Search(string prefix, bool fill = false)
     {
-      v = v.Replace(" ", "").Replace("\0","").Replace("\b","");
+      prefix = prefix.Replace(" ", "").Replace("\0","").Replace("\b","");
       var cmds = from e in list_valid_cmds
-                 where e.Key.ToLower().StartsWith(v.ToLower())
+                 where e.Key.ToLower().StartsWith(prefix.ToLower())
                  orderby e.Key ascending
                  select e;
 
@@ -509,18 +504,18 @@ namespace GarreRia
       if (len == 0)
       {
         Console.WriteLine();
-        Console.WriteLine("D'OH! There is no command starting with {0} or", v);
+        Console.WriteLine("D'OH! There is no command starting with {0} or", prefix);
         return true;
       }
       if (len == 1)
       {
         string element = cmds.ToArray()[0].Key;
         // "disp" becomes "lay ". A fully typed name yields " ", which the check below ignores.
-        string val = element.Substring(v.Length, element.Length - v.Length) + " ";
-        if (!string.IsNullOrWhiteSpace(val))
+        string completion = element.Substring(prefix.Length, element.Length - prefix.Length) + " ";
+        if (!string.IsNullOrWhiteSpace(completion))
         { 
-          sb.Append(val);
-          Console.Write(val);
+          sb.Append(completion);
+          Console.Write(completion);
         }
         if (fill)
         {
@@ -542,7 +537,7 @@ namespace GarreRia
 
             if (("set-" + pi.Name.ToLower()).Equals(element))
             {
-              string val2 = null;
+              string value = null;
               object o = pi.GetValue(s);
               if (o != null)
               {
@@ -552,21 +547,21 @@ namespace GarreRia
                 {
                   foreach(System.Collections.DictionaryEntry kv in (System.Collections.IDictionary)o)
                   {
-                    val2 = kv.Value.ToString();
-                    Console.WriteLine(string.Format("{0,-" + maxLenCmdName.ToString() + "}Key: {1} Query: {2}", pi.Name, kv.Key, val2));
+                    value = kv.Value.ToString();
+                    Console.WriteLine(string.Format("{0,-" + maxLenCmdName.ToString() + "}Key: {1} Query: {2}", pi.Name, kv.Key, value));
                   }
                 }
                 else
                 {
-                  val2 = o != null ? o.ToString() : null;
+                  value = o != null ? o.ToString() : null;
                   
                   if (hideChars)
                   {
                     // This placeholder, not the secret, is appended to the line.
-                    val2 = "Hidden values can not be copied";
+                    value = "Hidden values can not be copied";
                   }
-                  sb.Append(val2);
-                  Console.Write(val2);
+                  sb.Append(value);
+                  Console.Write(value);
 
                   return false;
                 }
@@ -609,7 +604,7 @@ namespace GarreRia
       ClearCurrentConsoleLine();
       Console.Write(cur.Key);
 
-      bool ret = false;
+      bool done = false;
       do
       {
         cki = Console.ReadKey(true);
@@ -633,22 +628,22 @@ namespace GarreRia
         else
         {
           sb = new StringBuilder(cur.Key);
-          ret = true;
+          done = true;
           DoubleKey = new Tuple<ConsoleKeyInfo, bool>(cki, true);
         }
       }
-      while (!ret);
+      while (!done);
     }
 
-    private void ChangeCurConfigSet(int v)
+    private void ChangeCurConfigSet(int setNumber)
     {
-      if (dict.ContainsKey(v) )
+      if (dict.ContainsKey(setNumber) )
       {
-        curCred = v;
+        curCred = setNumber;
       }
       else
       {
-        Console.WriteLine("Set {0} does not exist.", v);
+        Console.WriteLine("Set {0} does not exist.", setNumber);
       }
     }
 
@@ -667,55 +662,55 @@ namespace GarreRia
     [ICmd(Help = "Create a new config set and sets it as current config set")]
     void CreateNewConfigSet(T t = default(T))
     {
-      T n = new T();
-      int x;
+      T newSet = new T();
+      int number;
 
       if (dict == null || dict.Keys == null || dict.Keys.Count == 0)
       {
-        x = 0;
+        number = 0;
       }
       else
       {
         // Numbers continue from the highest key and are not reused while a higher one exists. Keys
         // {0, 2} give 3.
-        x = dict.Keys.Max() + 1;
+        number = dict.Keys.Max() + 1;
       }
 
-      dict.Add(x, n);
-        CurCred = x;
+      dict.Add(number, newSet);
+        CurCred = number;
     }
 
     [ICmd(Help = "Clone the current config set")]
     void CreateNewConfigSetClone(T t = default(T))
     {
-      T c;
-      dict.TryGetValue(CurCred, out c);
+      T current;
+      dict.TryGetValue(CurCred, out current);
 
-      T n = new T();
+      T newSet = new T();
       foreach (PropertyInfo pi in GetPropertyInfos())
       {
         Attribute attr = Attribute.GetCustomAttribute(pi, typeof(Ignore));
         if (attr is Ignore) continue;
 
-        object o = pi.GetValue(c);
+        object o = pi.GetValue(current);
         // Null values are skipped, so the new set keeps the defaults from new T().
         if (o != null)
         {
-          pi.SetValue(n, o);
+          pi.SetValue(newSet, o);
         }
       }
-      int x;
+      int number;
       if (dict == null || dict.Keys == null || dict.Keys.Count == 0)
       {
-        x = 0;
+        number = 0;
       }
       else
       {
-        x = dict.Keys.Max() + 1;
+        number = dict.Keys.Max() + 1;
       }
 
-      dict.Add(x, n);
-      CurCred = x;
+      dict.Add(number, newSet);
+      CurCred = number;
     }
 
     [ICmd(Help = "Lists all config sets")]
@@ -753,7 +748,7 @@ namespace GarreRia
     [ICmd(Help = "Exits this console")]
     void Exit(T t = default(T))
     {
-      controlbool = false;
+      running = false;
     }
 
     [ICmd(Help = "Displays the current config set")]
@@ -854,16 +849,16 @@ namespace GarreRia
     [ICmd(Help = "Displays this help dialog")]
     void Help(T t = default(T))
     {
-      string un = "This is the help menu";
-      string pw = "Following commands are supported:";
+      string title = "This is the help menu";
+      string subtitle = "Following commands are supported:";
       Console.WriteLine(string.Empty);
       Console.WriteLine(string.Empty.PadLeft(WindowWidth - 2, '#'));
       Console.WriteLine("##" + "##".PadLeft(WindowWidth - 4, ' '));
       // The title is centred between the ## borders. PadRight applies only to "}". For width 80
       // and a 21-character title the text becomes "{0,48}" plus 26 spaces, so the line is 78
       // characters, matching the border.
-      Console.WriteLine("##" + string.Format("{0," + (((WindowWidth - 4) / 2) + (un.Length / 2)).ToString() + "}".PadRight(((WindowWidth - 4) / 2) - 1 - (un.Length / 2), ' '), un) + "##");
-      Console.WriteLine("##" + string.Format("{0," + (((WindowWidth - 4) / 2) + (pw.Length / 2)).ToString() + "}".PadRight(((WindowWidth - 4) / 2) - 1 - (pw.Length / 2), ' '), pw) + "##");
+      Console.WriteLine("##" + string.Format("{0," + (((WindowWidth - 4) / 2) + (title.Length / 2)).ToString() + "}".PadRight(((WindowWidth - 4) / 2) - 1 - (title.Length / 2), ' '), title) + "##");
+      Console.WriteLine("##" + string.Format("{0," + (((WindowWidth - 4) / 2) + (subtitle.Length / 2)).ToString() + "}".PadRight(((WindowWidth - 4) / 2) - 1 - (subtitle.Length / 2), ' '), subtitle) + "##");
       Console.WriteLine("##" + "##".PadLeft(WindowWidth - 4, ' '));
       Console.WriteLine(string.Empty.PadLeft(WindowWidth - 2, '#'));
       Console.WriteLine();
@@ -916,7 +911,7 @@ namespace GarreRia
         {
 
           // A property without ICmd shows its own name in the help column.
-          Console.WriteLine(string.Format("set-{0,-" + (maxLenCmdName - 4).ToString() + "}[{1}] {2}", pi.Name, type, pi.Name, ""));
+          Console.WriteLine(string.Format("set-{0,-" + (maxLenCmdName - 4).ToString() + "}[{1}] {2}", pi.Name, type, pi.Name));
         }
       }
     }
